@@ -1,0 +1,127 @@
+using System;
+using MediaServer;
+using System.IO;
+using PSPMain;
+using System.Drawing;
+using System.Drawing.Imaging;
+
+namespace GetMedia
+{
+    public class Get : InternalPageCreator
+    {
+        public bool CreatesFile(string file)
+        {
+            if (file.StartsWith("/MEDIA/"))
+                return true;
+
+            return false;
+        }
+
+        public Stream CreateFile(ref PSPMain.ClientInfo info)
+        {
+            string file = info.File.Substring(7);
+            string NumberCode = file.Substring(0, 1);
+            string FileCode = file.Substring(2);
+
+            PSPMain.Media.MediaItem item = PSPMain.Media.MediaItem.getMediaItemFromUrlFile(info.File);
+            if (item == null)
+                return null;
+            try
+            {
+                FileStream streamer = new FileStream(item.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                PSPMain.Media.MediaType type = PSPMain.Media.MediaFormats.getType(item.FilePath);
+                if (type == PSPMain.Media.MediaType.Photo)
+                {
+                    int newWidth = 0;
+                    int newHeight = 0;
+                    int.TryParse(info.getFileArg("s"), out newWidth);
+                    int requestedSize = newWidth;
+                    if (newWidth > 0)
+                    {
+                        try
+                        {
+                            Image image = Image.FromFile(item.FilePath);
+                            newWidth = Math.Min(newWidth, Math.Max(image.Width, image.Height));
+                            if (image.Width >= image.Height)
+                            {
+                                float prop = (float)image.Height / (float)image.Width;
+                                float scWidth = newWidth * prop;
+                                newHeight = (int)scWidth;
+                                prop = (float)image.Width / (float)image.Height;
+                                scWidth = prop * scWidth;
+                                newWidth = (int)scWidth;
+                            }
+                            else
+                            {
+                                float prop = (float)image.Width / (float)image.Height;
+                                float scHeight = newWidth * prop;
+                                newWidth = (int)scHeight;
+                                prop = (float)image.Height / (float)image.Width;
+                                scHeight = prop * scHeight;
+                                newHeight = (int)scHeight;
+                            }
+                            if (newHeight == 0)
+                                newHeight = 1;
+                            if (newWidth == 0)
+                                newWidth = 1;
+                            Image.GetThumbnailImageAbort Callback = new Image.GetThumbnailImageAbort(ThumbnailCallback);
+                            if (requestedSize > 100)
+                            {
+                                image = ResizeBitmap(new Bitmap(image), newWidth, newHeight);
+                            }
+                            else
+                            {
+                                image = image.GetThumbnailImage(newWidth, newHeight, Callback, IntPtr.Zero);
+                            }
+                            streamer.Close();
+                            MemoryStream ms = new MemoryStream();
+                            string ext = item.FilePath.Substring(item.FilePath.Length - 3).ToLower();
+                            if (ext == "jpg")
+                            {
+                                image.Save(ms, ImageFormat.Jpeg);
+                            }
+                            else if (ext == "png")
+                            {
+                                image.Save(ms, ImageFormat.Png);
+                            }
+                            else if (ext == "gif")
+                            {
+                                image.Save(ms, ImageFormat.Gif);
+                            }
+                            else
+                            {
+                                return null;
+                            }
+                            return ms;
+                        }
+                        catch
+                        {
+                            info.StatusCode = ServerEnum.HTTP_Code.http_500_InternalError;
+                            info.ContentType = "none_blank";
+                            return null;
+                        }
+                    }
+                }
+                return streamer;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public static Bitmap ResizeBitmap(Bitmap b, int nWidth, int nHeight)
+        {
+            Bitmap result = new Bitmap(nWidth, nHeight);
+            using (Graphics g = Graphics.FromImage(result))
+                g.DrawImage(b, 0, 0, nWidth, nHeight);
+            return result;
+        }
+
+        public bool ThumbnailCallback()
+        {
+            return true;
+        }
+
+    }
+}

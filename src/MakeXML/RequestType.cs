@@ -1,0 +1,8 @@
+namespace MakeXML {
+    enum RequestType {
+        music,
+        photo,
+        video,
+        all
+    }
+}

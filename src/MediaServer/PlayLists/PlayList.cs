@@ -1,0 +1,301 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+
+namespace MediaServer.PlayLists
+{
+    public class PlayList
+    {
+        private string iconFilePath = "";
+
+        private PlayListsType type = PlayListsType.playList_mpl;
+
+        private string title = "";
+
+        //Public Var's
+        public string Title
+        {
+            get { return title; }
+            set { title = value; }
+        }
+
+        public string IconFilePath
+        {
+            get { return iconFilePath; }
+            set { iconFilePath = value; }
+        }
+
+        private PlayListItem[] items = null;
+
+        public PlayListItem[] Items
+        {
+            get { return items; }
+            set { items = value; }
+        }
+
+        public PlayListsType Type
+        {
+            get { return type; }
+            set { type = value; }
+        }
+
+        public static string DefualtPlayListIcon = Application.StartupPath + "\\Images\\playlist.png";
+
+        //Saves
+        public void Save(string filepath)
+        {
+            StreamWriter s = new StreamWriter(new FileStream(filepath, FileMode.Create));
+            //Write Header
+            if (type == PlayListsType.playList_mpl)
+            {
+                s.WriteLine("$MEDIA_LIST");
+                s.WriteLine(items.Length);
+                s.WriteLine("$LIST_TITLE:" + title);//TItle
+                if (iconFilePath.Replace(" ", "") != "") { s.WriteLine("$ICON:" + iconFilePath); }//Icon
+                int i = 0;
+                foreach (PlayListItem item in items)
+                {
+                    //Write the Part here
+                    s.WriteLine("$TRACK:" + i++);
+                    if (item.SongTitle != "") { s.WriteLine("$TITLE:" + item.SongTitle); }
+                    if (item.SongAlbum != "") { s.WriteLine("$ALB:" + item.SongAlbum); }
+                    if (item.SongArtist != "") { s.WriteLine("$ART:" + item.SongArtist); }
+                    s.WriteLine("#" + item.FilePath);
+                }//End foreach
+            }//End if mpl
+            else if (type == PlayListsType.playList_m3u)
+            {
+                s.WriteLine("#EXTM3U");
+                foreach (PlayListItem item in items)
+                {
+                    s.WriteLine("#EXTINF,-1," + item.SongTitle);
+                    s.WriteLine(item.FilePath);
+                }
+            }
+            else if (type == PlayListsType.playList_wpl)
+            {
+                //In the future
+                throw new Exception("WPL is not supported to save");
+            }
+            else
+            {
+                s.Close();
+                throw new Exception("Invalid Type to Save");
+            }
+            s.Flush();
+            s.Close(); 
+        }
+
+        //Get File
+        public static PlayList FromFile(string filepath)
+        {
+            PlayListsType type = PlayListsType.playList_m3u;
+            if (filepath.ToLower().EndsWith("m3u")) { type = PlayListsType.playList_m3u; }
+            else if (filepath.ToLower().EndsWith("mpl")) { type = PlayListsType.playList_mpl; }
+            else if (filepath.ToLower().EndsWith("wpl")) { type = PlayListsType.playList_wpl; }
+            else { throw new Exception("Could not find type"); }
+            return FromFile(filepath, type);
+        }
+
+        public static PlayList FromFile(string filePath, PlayListsType type)
+        {
+            PlayList p = new PlayList();
+            StreamReader s = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read));
+            
+            //Go By it!
+            if (type == PlayListsType.playList_mpl)
+            {
+                if (s.ReadLine() != "$MEDIA_LIST") { throw new Exception("Not a valid file for its type"); }//Invalid
+                int len = int.Parse(s.ReadLine());
+                p.Items = new PlayListItem[len];
+
+                string readLine = "";//Buffer for read line
+                try
+                {
+                    int track = -1;
+                    bool doNotTouch = false;
+                    while ((readLine = s.ReadLine()) != null)
+                    {
+                        if (readLine.StartsWith("$"))
+                        {//Codes
+                            //READ CODES HERE
+                            if (readLine.StartsWith("$LIST_TITLE:"))
+                            {
+                                p.Title = readLine.Substring("$LIST_TITLE:".Length);
+                            }
+                            else if (readLine.StartsWith("$ICON:"))
+                            {
+                                p.IconFilePath = readLine.Substring("$ICON:".Length);
+                            }
+                            else if (readLine.StartsWith("$TRACK:"))
+                            {
+                                track++;
+                                doNotTouch = true;
+                                p.Items[track] = new PlayListItem();
+                            }
+                            else if (readLine.StartsWith("$TITLE:"))
+                            {
+                                p.Items[track].SongTitle = readLine.Substring("$TITLE:".Length);
+                            }
+                            else if (readLine.StartsWith("$ALB:"))
+                            {
+                                p.Items[track].SongAlbum = readLine.Substring("$ALB:".Length);
+                            }
+                            else if (readLine.StartsWith("$ART:"))
+                            {
+                                p.Items[track].SongArtist = readLine.Substring("$ART:".Length);
+                            }
+                        }//End if starts with $
+                        else if (readLine.StartsWith("#"))
+                        {//Full Song Path
+                            if (doNotTouch == false)
+                            {
+                                p.Items[++track] = new PlayListItem();
+                            }
+                            doNotTouch = false;
+                            p.Items[track].FilePath = getFile(readLine.Substring(1), Directory.GetDirectoryRoot(filePath));
+                        }
+                    }
+                    //Fix Empty items
+                    int count = 0;
+                    for (int i = 0; i < p.items.Length; i++)
+                    {
+                        if (p.items[i].FilePath != null) { count++; }
+                    }
+                    PlayListItem[] newRun = new PlayListItem[count];
+                    int j = 0;
+                    for (int i = 0; i < p.items.Length; i++)
+                    {
+                        if (p.items[i].FilePath != null)
+                        {
+                            newRun[j++] = p.items[i];
+                        }
+                    }
+                    //Look for titles
+                    for (int i = 0; i < newRun.Length; i++)
+                    {
+                        if (newRun[i].SongTitle == "")
+                        {
+                            newRun[i].SongTitle = newRun[i].FilePath.Substring(newRun[i].FilePath.Replace('\\', '/').LastIndexOf('/') + 1);
+                        }
+                    }//End for
+                    p.items = newRun;
+                }
+                catch { throw new Exception("Invalid mpl file"); }
+                
+            }//End if playList_mpl
+            else if (type == PlayListsType.playList_m3u)
+            {
+                StreamReader sr = s;
+                if (sr.ReadLine() != "#EXTM3U") { throw new Exception("Not a valid file for its type"); }//Bad
+                //Count length
+                int length = 0;
+                while (sr.EndOfStream == false)
+                {
+                    string readLine = sr.ReadLine();
+                    if (readLine.StartsWith("#EXTINF")) { length++; }            
+                }
+                p.items = new PlayListItem[length];
+                s.BaseStream.Seek(0, SeekOrigin.Begin);
+                length = 0;
+                sr.ReadLine();//Eat Header
+                while (sr.EndOfStream == false)
+                {
+                    string readLine = sr.ReadLine();
+                    if (readLine.StartsWith("#EXTINF"))
+                    {
+                        p.items[length] = new PlayListItem();
+                        p.items[length].SongTitle = readLine.Substring("#EXTINF,-1,".Length);
+                        p.items[length].FilePath = getFile(sr.ReadLine(), Directory.GetDirectoryRoot(filePath));
+                        length++;
+                    }
+                }
+                //Look for titles
+                for (int i = 0; i < p.items.Length; i++)
+                {
+                    if (p.items[i].SongTitle == "")
+                    {
+                        p.items[i].SongTitle = p.items[i].FilePath.Substring(p.items[i].FilePath.Replace('\\', '/').LastIndexOf('/') + 1);
+                    }
+                }
+            }//End if playList_m3u
+            else if (type == PlayListsType.playList_wpl)
+            {
+                StreamReader sr = s;
+                int length1 = 0;
+                while (sr.EndOfStream == false)
+                {
+                    string readLine = sr.ReadLine();
+                    if (readLine.Contains("<media src="))
+                    {
+                        length1++;
+                    }
+                }
+                string[] paths = new string[length1];
+                s.BaseStream.Seek(0, SeekOrigin.Begin);
+                length1 = 0;
+                sr.ReadLine();//Eat Header
+                while (sr.EndOfStream == false)
+                {
+                    string readLine = sr.ReadLine();
+                    if (readLine.IndexOf("<media src=") > -1)
+                    {
+                        int num1 = readLine.IndexOf("<media src=") + ("<media src=".Length + 1);
+                        paths[length1] = readLine;
+                        paths[length1] = paths[length1].Substring(num1);
+                        paths[length1] = paths[length1].Substring(0, paths[length1].IndexOf("\""));
+                        length1++;
+                    }
+                    else if (readLine.IndexOf("<title>") > -1)
+                    {//name:: lets look for the name here...
+                        int num2 = readLine.IndexOf("<title>") + "<title>".Length;
+                        p.title = readLine;
+                        p.title = p.title.Substring(num2);
+                        p.title = p.title.Substring(0, p.title.IndexOf("</title>"));
+                    }
+                }
+                p.items = new PlayListItem[paths.Length];
+                for (int i = 0; i < paths.Length; i++)
+                {
+                    p.items[i] = new PlayListItem();//make the new thing
+                    p.items[i].FilePath = getFile(paths[i], Directory.GetParent(filePath).FullName);
+                    if (p.items[i].FilePath != null)
+                        p.items[i].SongTitle = p.items[i].FilePath.Substring(p.items[i].FilePath.Replace('\\', '/').LastIndexOf('/') + 1);
+                }
+            }
+            //Remove unknown
+            int count1 = 0;
+            for (int i = 0; i < p.Items.Length; i++)
+            {
+                if (p.Items[i] != null) { count1++; }
+            }
+            PlayListItem[] newRun1 = new PlayListItem[count1];
+            count1 = 0;
+            for (int i = 0; i < p.Items.Length; i++)
+            {
+                if (p.Items[i] != null) { newRun1[count1++] = p.Items[i]; }
+            }
+            p.Items = newRun1;
+            s.Close();
+            //Get Title from file
+            if (p.Title == "")
+            {
+                p.Title = filePath.Substring(filePath.Replace('/', '\\').LastIndexOf('\\') + 1);
+            }
+            return p;
+        }//End from File
+
+        private static string getFile(string file, string sourceFolder)
+        {
+            if (File.Exists(file)) { return file; }
+            if (File.Exists(sourceFolder + "\\" + file)) { return sourceFolder + "\\" + file; }
+            try
+            {
+                FileStream f = new FileStream(sourceFolder + "\\" + file, FileMode.Open, FileAccess.Read, FileShare.Read);
+                f.Close();
+                return sourceFolder + "\\" + file;
+            }
+            catch { return null; }
+        }
+    }
+}

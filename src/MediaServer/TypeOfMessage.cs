@@ -1,0 +1,7 @@
+namespace MediaServer {
+    public enum TypeOfMessage {
+        normal,
+        medium,
+        important
+    }
+}

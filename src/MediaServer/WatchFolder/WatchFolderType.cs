@@ -1,0 +1,10 @@
+namespace MediaServer.WatchFolder {
+    public enum WatchFolderType {
+        Audio,
+        Photo,
+        Video,
+        PlayList,
+        Flash,
+        All
+    }
+}

@@ -1,0 +1,9 @@
+namespace PSPMain.Media {
+    public enum MediaType {
+        Audio,
+        Photo,
+        Video,
+        PlayList,
+        Flash
+    }
+}

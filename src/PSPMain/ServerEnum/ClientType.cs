@@ -1,0 +1,7 @@
+namespace PSPMain.ServerEnum {
+    public enum ClientType {
+        PSP,
+        PC,
+        Unknown
+    }
+}

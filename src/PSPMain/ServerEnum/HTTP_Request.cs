@@ -1,0 +1,6 @@
+namespace PSPMain.ServerEnum {
+    public enum HTTP_Request {
+        http_GET,
+        http_HEAD
+    }
+}
