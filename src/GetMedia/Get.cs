@@ -2,6 +2,7 @@ using System;
 using MediaServer;
 using System.IO;
 using PSPMain;
+using ServerEnum = PSPMain.ServerEnum;
 using System.Drawing;
 using System.Drawing.Imaging;
 

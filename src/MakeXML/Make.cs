@@ -5,6 +5,7 @@ using System.IO;
 using PSPMain;
 using PSPMain.Media;
 using MediaServer;
+using ServerSettings = MediaServer.ServerSettings;
 
 namespace MakeXML
 {
@@ -331,7 +332,7 @@ namespace MakeXML
             return s1;
         }//End CreateXML
 
-        private string makepubdate(DateTime date)
+        internal static string makepubdate(DateTime date)
         {
             date = date.ToUniversalTime();
             string month = "";

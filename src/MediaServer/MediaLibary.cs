@@ -6,7 +6,6 @@ using System.Collections ;
 using System.Threading;
 using System.Windows.Forms ;
 using MediaServer.WatchFolder;
-using PSPMain.Network;
 
 namespace MediaServer
 {
@@ -77,9 +76,9 @@ namespace MediaServer
                             return;
 
                         int copyNumber = 0;
-                        // CopyNumber is the count of existing rows whose Name equals the quoted
-                        // file name; e.g. two matches give CopyNumber 2.
-                        if ((copyNumber = mediaTable.Select("Name= '''" + item.FileName.Replace("'", "''") + "'''").Length) > 0)
+                        // CopyNumber is the count of existing rows whose Name equals the file name;
+                        // e.g. two matches give CopyNumber 2.
+                        if ((copyNumber = mediaTable.Select("Name= '" + item.FileName.Replace("'", "''") + "'").Length) > 0)
                             item.CopyNumber = copyNumber;
                     }
 
@@ -247,7 +246,7 @@ namespace MediaServer
                                 continue;
 
                             int copyNumber = 0;
-                            if ((copyNumber = mediaTable.Select("Name= '''" + item.FileName.Replace("'", "''") + "'''").Length) > 0)
+                            if ((copyNumber = mediaTable.Select("Name= '" + item.FileName.Replace("'", "''") + "'").Length) > 0)
                                 item.CopyNumber = copyNumber;
 
                             mediaTable.Rows.Add(createTableSafeObjectArray(item));

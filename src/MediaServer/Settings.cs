@@ -127,9 +127,7 @@ namespace MediaServer
              /// </summary>
              public bool PSPManagerEnabled
              {
-                 // The getter always returns false whatever was stored, so a save-and-load round
-                 // trip always writes and restores False.
-                 get { return false; }
+                 get { return pspMediaManagerEnabled; }
                  set
                  { 
                      pspMediaManagerEnabled = value;
@@ -359,10 +357,11 @@ namespace MediaServer
                     int i2 = int.Parse(p);
 
                     // The server is restarted only when the saved port differs from the current
-                    // one, so an unchanged port does not bounce the listener.
+                    // one and it is already up, so an unchanged port does not bounce the listener
+                    // and a load before the first Start only stores the port.
                     if (i2 != port)
                     {
-                        SetServerPort(i2, true);
+                        SetServerPort(i2, Program.server.IsUp);
                     }
                     PSPManagerEnabled = bool.Parse(sr.ReadLine());
                     

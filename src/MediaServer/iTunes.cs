@@ -48,7 +48,9 @@ namespace MediaServer
                             string file = line.Substring(line.IndexOf("<key>Location</key><string>") + 27).Replace("</string>", "");
                             if (file.StartsWith("file://localhost/"))
                             {
-                                file = file.Substring(17).Replace("/", @"\").Replace("%20", " ");
+                                // On Windows a drive follows "localhost/" ("C:/..."); elsewhere the
+                                // path starts at the root, so its leading '/' is kept.
+                                file = (Path.DirectorySeparatorChar == '/' ? file.Substring(16) : file.Substring(17).Replace("/", @"\")).Replace("%20", " ");
                                 bool AddFile = false;
                                 if (PSPMain.Media.MediaFormats.IsSupported(file))
                                 {

@@ -126,7 +126,7 @@ namespace WMAToMP3
                 // the file name. This keeps same-named files from different folders apart.
                 // String.GetHashCode values are not promised to stay the same across runs, so
                 // cached files may not be found again after a restart.
-                string mp3Path = "Cache\\" + wma_path.GetHashCode().ToString().Replace('-', 'N') + "_" + wma_path.Substring(wma_path.LastIndexOf(@"\") + 1);
+                string mp3Path = "Cache\\" + wma_path.GetHashCode().ToString().Replace('-', 'N') + "_" + wma_path.Substring(wma_path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                 // This assumes a three-letter extension. "song.wma" becomes "song.mp3".
                 mp3Path = mp3Path.Substring(0, mp3Path.Length - 3) + "mp3";
                 FileStream fStream = null;
@@ -162,9 +162,8 @@ namespace WMAToMP3
                     // This blocks the client thread until the conversion finishes.
                     process.WaitForExit();
 
-                    // An exit code of 0 is treated as failure and returns null. Any other code is
-                    // taken to mean the MP3 was written.
-                    if (process.ExitCode == 0)
+                    // Any exit code other than 0 is a failed conversion and returns null.
+                    if (process.ExitCode != 0)
                     {
                         retStream = null;
                     }

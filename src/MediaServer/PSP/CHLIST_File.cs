@@ -164,8 +164,7 @@ namespace MediaServer.PSP
         public string addIcon(Bitmap image)
         {
             string rootpath = new DirectoryInfo(path).Parent.FullName;
-            // The returned bitmap is not kept, so the image saved below is the original size.
-            GetMedia.Get.ResizeBitmap(image, 64, 64);
+            image = GetMedia.Get.ResizeBitmap(image, 64, 64);
             Random ran = new Random();
             // The random digits are added as numbers, not joined as text; for example 3+1+4+1
             // gives "9" before the hash text. The minus sign of a negative hash becomes 'N' so the

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using MediaServer.MediaHTTPServer;
-using MediaServer.Configuration;
 using MediaServer.ServerSettings;
 using MediaServer.PSP.DrivesInfo;
 using System.Collections;

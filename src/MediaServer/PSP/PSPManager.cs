@@ -4,7 +4,6 @@ using System.Text;
 using System.Windows.Forms;
 using System.IO;
 using System.Drawing;
-using MediaServer.Transcoding;
 using MediaServer.RSS;
 using System.Data;
 namespace MediaServer.PSP
@@ -204,7 +203,7 @@ namespace MediaServer.PSP
             catch { }
             rssFile = null;
             listBox1.Items.Clear();
-            psp = new PSPDevice(driveCombo.Text.Substring(0, driveCombo.Text.Length - 1));
+            psp = new PSPDevice(driveCombo.Text.TrimEnd('\\', '/'));
             this.dialogButton1.Enabled = false;
 
             try

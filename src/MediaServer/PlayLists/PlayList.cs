@@ -100,6 +100,7 @@ namespace MediaServer.PlayLists
         public static PlayList FromFile(string filePath, PlayListsType type)
         {
             PlayList p = new PlayList();
+            p.type = type;
             StreamReader s = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read));
             
             //Go By it!

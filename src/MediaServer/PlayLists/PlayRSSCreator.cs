@@ -4,6 +4,8 @@ using System.Text;
 using System.IO;
 using MediaServer;
 using PSPMain;
+using Media = PSPMain.Media;
+using ServerEnum = PSPMain.ServerEnum;
 
 namespace MediaServer.PlayLists
 {
@@ -69,7 +71,7 @@ namespace MediaServer.PlayLists
                 string iconURL = null;
                 if (play.IconFilePath != "")
                 {
-                    iconURL = PSPMain.Media.MediaItem.makeURLSafeOrNot("http://" + info.IP + "/LIST/getIcon.htm" + getURL(item).Substring(16), true);
+                    iconURL = "http://" + info.IP + "/LIST/getIcon.htm" + getURL(item).Substring(16);
                 }
                 RSSFile rss = new RSSFile(play.Title, "http://" + info.IP + "/", "RSS Feed for " + play.Title,iconURL);
                 DateTime sdt = DateTime.Now;
@@ -114,7 +116,7 @@ namespace MediaServer.PlayLists
 
                 if (File.Exists(list.Items[item].FilePath))
                 {
-                    if (list.Items[item].FilePath.ToLower().EndsWith("wma") && play.FileName.Substring(0, play.FileName.Length - 3).ToLower() == "wma")
+                    if (list.Items[item].FilePath.ToLower().EndsWith("wma") && file.EndsWith("mp3"))
                     {
                         WMAToMP3.WMAToMp3 converter = new WMAToMP3.WMAToMp3();
                         Stream ms = converter.WMAToMP3(list.Items[item].FilePath);

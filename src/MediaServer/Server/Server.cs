@@ -103,7 +103,8 @@ namespace MediaServer.Server
         public event ConnectionChangedHandler ConnectionChanged;
 
         /// <summary>
-        /// No code here raises this event; callIPChangeEvent is never called.
+        /// Raised when a read of the local address finds it changed, and when the public address
+        /// is first found.
         /// </summary>
         public delegate void IPChangedHandler(object sender, IPChangedEventArgs e);
         public event IPChangedHandler IPChanged;
@@ -253,6 +254,12 @@ namespace MediaServer.Server
                 ConnectionChanged(this, new ConnectionChangedEventArgs(add));
         }
 
+        /// <summary>
+        /// The host, with an optional ":port", that answers GET /ipecho.php with the caller's
+        /// public address. The IPEchoServer entry of the program's .config file overrides it.
+        /// </summary>
+        public static string IPEchoServer = System.Configuration.ConfigurationManager.AppSettings["IPEchoServer"] ?? "www.dalmero.com";
+
         private TcpListener listener;
         private bool started;
         private Thread listenThread;
@@ -306,7 +313,9 @@ namespace MediaServer.Server
             {
                 if (localIP != IPArray[0].ToString())
                 {
+                    string oldIP = localIP;
                     localIP = IPArray[0].ToString();
+                    callIPChangeEvent(localIP, oldIP, false);
                 }
             }
         }
@@ -323,8 +332,9 @@ namespace MediaServer.Server
                 try
                 {
                     Client = new System.Net.Sockets.TcpClient();
-                    IPAddress IP = Dns.GetHostEntry("www.dalmero.com").AddressList[0];
-                    IPEndPoint EP = new IPEndPoint(IP, 80);
+                    string[] echo = IPEchoServer.Split(':');
+                    IPAddress IP = Dns.GetHostEntry(echo[0]).AddressList[0];
+                    IPEndPoint EP = new IPEndPoint(IP, echo.Length > 1 ? int.Parse(echo[1]) : 80);
                     Client.Connect(EP);
                     NetworkStream ns = Client.GetStream();
                     StreamReader reader = new StreamReader(ns);
@@ -334,7 +344,7 @@ namespace MediaServer.Server
                     writer.WriteLine("GET /ipecho.php HTTP/1.1");
                     writer.WriteLine("Accept: * /*;q=0.01");
                     writer.WriteLine("User-Agent: PSP_RSS_GETIP");
-                    writer.WriteLine("Host: www.dalmero.com");
+                    writer.WriteLine("Host: " + IPEchoServer);
                     writer.WriteLine("Accept-Language: en");
                     writer.WriteLine("Connection: Keep-Alive");
                     writer.WriteLine();
@@ -346,6 +356,8 @@ namespace MediaServer.Server
                     gateWayIp = reader.ReadLine();//get the IP
                     if (gateWayIp == "")
                         gateWayIp = null;
+                    else
+                        callIPChangeEvent(gateWayIp, null, true);
                 }
                 catch
                 {

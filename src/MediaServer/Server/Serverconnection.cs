@@ -5,7 +5,6 @@ using MediaServer.ServerSettings;
 using System.Threading;
 using System.IO;
 using System.Data.SqlClient;
-using DataMaster.MetaData;
 using PSPMain;
 using System.Windows.Forms;
 
@@ -268,7 +267,11 @@ namespace MediaServer.Server
 
 
                 #region Agent behavior, chose perfect behavior
-                if (agent.Contains("MSIE") || agent.Contains("Firefox") || (agent.Contains("Opera") && !agent.Contains("Nitro")))
+                if (agent.Contains("Zune"))
+                {
+                    clientType = PSPMain.ServerEnum.ClientType.Zune;
+                }
+                else if (agent.Contains("MSIE") || agent.Contains("Firefox") || (agent.Contains("Opera") && !agent.Contains("Nitro")))
                 {
                     clientType = PSPMain.ServerEnum.ClientType.PC;
                 }

@@ -2,6 +2,7 @@ namespace PSPMain.ServerEnum {
     public enum ClientType {
         PSP,
         PC,
-        Unknown
+        Unknown,
+        Zune
     }
 }

@@ -10,8 +10,9 @@ namespace PSPMain.Media.Info
 	{
 		public static string getFileName(string file)
 		{
-			// The index just after the last backslash is returned, so a path with no backslash
-			// comes back unchanged.
+			// The index just after the last backslash (or slash, as Mono writes paths) is
+			// returned, so a path with neither comes back unchanged.
+			file = file.Replace('/', '\\');
 			int last=0;
 			for (int i=0;i<file.Length;i++)
 			{
@@ -127,8 +128,8 @@ namespace PSPMain.Media.Info
 			MediaTag tag = new MediaTag();
 			try
 			{
-				string filename = FileFullPath.Substring(FileFullPath.LastIndexOf("\\") + 1);
-				string path = FileFullPath.Substring(0, FileFullPath.LastIndexOf("\\"));
+				string filename = FileFullPath.Substring(FileFullPath.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
+				string path = FileFullPath.Substring(0, FileFullPath.LastIndexOfAny(new char[] { '\\', '/' }));
 				Folder objFolder = shell.NameSpace(path);
 				FolderItem item = objFolder.ParseName(filename);
 				if (item != null)
