@@ -16,7 +16,8 @@ namespace MediaServer
         public static string LibaryFile = "Libary.dat";
 
         /// <summary>
-        /// Five slots per item: path, hash, title, album, artist. Null until a library file is read.
+        /// Five slots per item: path, hash, title, album, artist. Null until a library file with
+        /// items is read (GetFileInfo reads its first slot whenever it is not null).
         /// </summary>
         public static string[] FilesFromLibaryFile = null;
 
@@ -32,7 +33,9 @@ namespace MediaServer
             {
                 if (r.ReadLine() != "PSP_LIBARY")
                     return new string[0][];
-                FilesFromLibaryFile = readList(r, 5);
+                string[] items = readList(r, 5);
+                if (items.Length > 0)
+                    FilesFromLibaryFile = items;
                 MediaLibary.addedList.AddRange(readList(r, 1));
                 MediaLibary.removedList.AddRange(readList(r, 1));
                 string[] folders = readList(r, 2);

@@ -44,7 +44,7 @@ namespace WMAToMP3
         {
             // The path is relative to the current working directory. GetFiles throws if Cache does
             // not exist yet.
-            string[] files = System.IO.Directory.GetFiles("Cache\\");
+            string[] files = System.IO.Directory.GetFiles("Cache/");
 
             foreach (string file in files)
             {
@@ -65,7 +65,7 @@ namespace WMAToMP3
             // oldest files until 100 MB or less is left.
             while (true)
             {
-                string[] files = System.IO.Directory.GetFiles("Cache\\");
+                string[] files = System.IO.Directory.GetFiles("Cache/");
                 UInt64 totalBytes = 0;
                 foreach (string file in files)
                 {
@@ -126,7 +126,7 @@ namespace WMAToMP3
                 // the file name. This keeps same-named files from different folders apart.
                 // String.GetHashCode values are not promised to stay the same across runs, so
                 // cached files may not be found again after a restart.
-                string mp3Path = "Cache\\" + wma_path.GetHashCode().ToString().Replace('-', 'N') + "_" + wma_path.Substring(wma_path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
+                string mp3Path = "Cache/" + wma_path.GetHashCode().ToString().Replace('-', 'N') + "_" + wma_path.Substring(wma_path.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                 // This assumes a three-letter extension. "song.wma" becomes "song.mp3".
                 mp3Path = mp3Path.Substring(0, mp3Path.Length - 3) + "mp3";
                 FileStream fStream = null;
