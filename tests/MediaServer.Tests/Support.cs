@@ -114,6 +114,15 @@ namespace MediaServer.Tests
             gui.BuildDatabase(null, delegate { });
         }
 
+        /// <summary>
+        /// A fresh library whose only watch folder is dir (type All).
+        /// </summary>
+        public static void Folder(string dir)
+        {
+            Build(Path.Combine(dir, "none.dat"));
+            MediaLibary.FolderManager.addFolder(dir, WatchFolder.WatchFolderType.All);
+        }
+
         public static string[] Column(string column)
         {
             string[] values = new string[MediaLibary.MediaTable.Rows.Count];
@@ -197,6 +206,7 @@ namespace MediaServer.Tests
         public ProgramRun(Action<Settings> configure, string libary, params string[] environment)
         {
             copy(AppDomain.CurrentDomain.BaseDirectory, Dir);
+            File.Delete(Path("settings.dat"));
             Settings settings = new Settings();
             settings.SetServerPort(Port, false);
             if (configure != null)
@@ -252,13 +262,15 @@ namespace MediaServer.Tests
             Stop();
         }
 
+        // The build output: its files and the Host and Images folders, not what other tests left.
         private static void copy(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))
                 File.Copy(file, System.IO.Path.Combine(to, System.IO.Path.GetFileName(file)));
-            foreach (string dir in Directory.GetDirectories(from))
-                copy(dir, System.IO.Path.Combine(to, System.IO.Path.GetFileName(dir)));
+            foreach (string dir in new string[] { "Host", "Images" })
+                if (Directory.Exists(System.IO.Path.Combine(from, dir)))
+                    copy(System.IO.Path.Combine(from, dir), System.IO.Path.Combine(to, dir));
         }
     }
 
