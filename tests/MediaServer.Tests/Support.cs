@@ -125,11 +125,35 @@ namespace MediaServer.Tests
 
         public static string[] Column(string column)
         {
-            string[] values = new string[MediaLibary.MediaTable.Rows.Count];
-            for (int i = 0; i < values.Length; i++)
-                values[i] = (string)MediaLibary.MediaTable.Rows[i][column];
-            Array.Sort(values);
-            return values;
+            lock (MediaLibary.MediaTable)
+            {
+                string[] values = new string[MediaLibary.MediaTable.Rows.Count];
+                for (int i = 0; i < values.Length; i++)
+                    values[i] = (string)MediaLibary.MediaTable.Rows[i][column];
+                Array.Sort(values);
+                return values;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The main window over a fresh library. Disposing it (on the thread that made it) also
+    /// unhooks its device updater from the settings, which the program's one window never needs.
+    /// </summary>
+    class Window : IDisposable
+    {
+        public readonly gui Gui;
+
+        public Window(string libaryFile)
+        {
+            Library.Reset(libaryFile);
+            Gui = new gui(delegate { });
+        }
+
+        public void Dispose()
+        {
+            Gui.Dispose();
+            typeof(Settings).GetField("ServerStatusChanged", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(GlobalObjects.settings, null);
         }
     }
 
@@ -206,14 +230,18 @@ namespace MediaServer.Tests
         public ProgramRun(Action<Settings> configure, string libary, params string[] environment)
         {
             copy(AppDomain.CurrentDomain.BaseDirectory, Dir);
-            File.Delete(Path("settings.dat"));
-            Settings settings = new Settings();
-            settings.SetServerPort(Port, false);
-            if (configure != null)
-                configure(settings);
-            settings.SaveToFile(Path("settings.dat"));
             if (libary != null)
                 File.WriteAllText(Path("Libary.dat"), libary);
+            if (configure == null)
+            {
+                // A first run: no settings file, so the program shows its settings window.
+                Start(environment);
+                return;
+            }
+            Settings settings = new Settings();
+            settings.SetServerPort(Port, false);
+            configure(settings);
+            settings.SaveToFile(Path("settings.dat"));
             Start(environment);
             if (!Make.WaitFor(() => { try { new TcpClient("127.0.0.1", Port).Close(); return true; } catch { return false; } }))
                 throw new Exception("The program did not answer on port " + Port + ":\n" + Output);
