@@ -170,7 +170,7 @@ namespace MediaServer.PSP
             // gives "9" before the hash text. The minus sign of a negative hash becomes 'N' so the
             // name has no dash.
             string imagepath = ran.Next(0, 9) + ran.Next(0, 9) + ran.Next(0, 9) + ran.Next(0, 9) + image.GetHashCode().ToString().Replace('-', 'N') + ran.Next(0, 9) + ".png";
-            image.Save(rootpath + "\\" + imagepath, System.Drawing.Imaging.ImageFormat.Png);
+            image.Save(Path.Combine(rootpath, imagepath), System.Drawing.Imaging.ImageFormat.Png);
             return imagepath;
         }
 
