@@ -187,7 +187,7 @@ namespace MediaServer.Tests
             string song = Make.Audio(Path.Combine(Make.Dir(), "tune.mp3"), "iTunes Song", "Artist", "Album");
             string xml = Path.Combine(Directory.CreateDirectory(Path.Combine(home, "Music", "iTunes")).FullName, "iTunes Music Library.xml");
             Make.Text(xml, "<plist><dict>\n\t\t\t<key>Location</key><string>file://localhost" + song.Replace(" ", "%20") + "</string>\n</dict></plist>\n");
-            using (ProgramRun run = new ProgramRun(s => s.ImportItunes = true, null, "HOME", home))
+            using (ProgramRun run = new ProgramRun(s => s.ImportItunes = true, null, new[] { "HOME", home }))
                 Assert.Contains("<title>iTunes Song</title>", run.Get("/XML/0/music.xml").Text);
         }
 

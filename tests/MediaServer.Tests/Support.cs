@@ -227,14 +227,18 @@ namespace MediaServer.Tests
         private Process process;
         private StringBuilder output = new StringBuilder();
 
-        public ProgramRun(Action<Settings> configure, string libary, params string[] environment)
+        /// <param name="configure">Sets the saved settings; null for a first run, with none.</param>
+        /// <param name="prepare">Adds to the program's folder before it starts.</param>
+        public ProgramRun(Action<Settings> configure, string libary, string[] environment = null, Action<string> prepare = null)
         {
             copy(AppDomain.CurrentDomain.BaseDirectory, Dir);
+            environment = environment ?? new string[0];
+            if (prepare != null)
+                prepare(Dir);
             if (libary != null)
                 File.WriteAllText(Path("Libary.dat"), libary);
             if (configure == null)
             {
-                // A first run: no settings file, so the program shows its settings window.
                 Start(environment);
                 return;
             }
