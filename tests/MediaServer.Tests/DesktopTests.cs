@@ -231,6 +231,8 @@ namespace MediaServer.Tests
                     GlobalObjects.settings.WMAClearCache = true;
                     Program.server.Start(Make.FreePort());
                     tray[2].PerformClick();
+                    // Takes up the quit message that Exit posts, which would end the next modal window.
+                    Application.DoEvents();
                     Assert.False(Program.server.IsUp);
                     Assert.Equal(new[] { "ConfigMenu", "Remove" }, plugin.Calls);
                     Assert.Empty(Directory.GetFiles("Cache"));
