@@ -157,17 +157,7 @@ namespace MediaServer.Tests
             }
 
             ComboBox address = UI.Field<ComboBox>(panel, "comboBox1");
-            TcpListener echo = new TcpListener(IPAddress.Loopback, 0);
-            echo.Start();
-            Server.Server.IPEchoServer = "127.0.0.1:" + ((IPEndPoint)echo.LocalEndpoint).Port;
-            echo.BeginAcceptTcpClient(r =>
-            {
-                using (TcpClient client = echo.EndAcceptTcpClient(r))
-                {
-                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\nb\r\n198.51.100.7\r\n0\r\n\r\n");
-                    client.GetStream().Write(reply, 0, reply.Length);
-                }
-            }, null);
+            TcpListener echo = Make.PublicAddress("198.51.100.7");
             address.SelectedIndex = 1;
             Assert.Equal("http://198.51.100.7:" + GlobalObjects.settings.Port + "/LIST/GetRSS.xml?file=mix.m3u&c=0", dropped(panel, list, "mix.m3u"));
             echo.Stop();

@@ -147,6 +147,21 @@ namespace MediaServer.Tests
         }
 
         [Fact]
+        public void AddressChangesAreReported()
+        {
+            Server.Server server = new Server.Server();
+            var seen = new System.Collections.Generic.List<string>();
+            server.IPChanged += (sender, e) => seen.Add(e.WasGate + " " + e.oldIp + ">" + e.newIp);
+            string local = server.LocalIpNoPort;
+            Assert.Equal(local, server.LocalIpNoPort);
+
+            System.Net.Sockets.TcpListener echo = Make.PublicAddress("198.51.100.7");
+            Assert.Equal("198.51.100.7", server.GateWayIpNoPort);
+            echo.Stop();
+            Assert.Equal(new[] { "False >" + local, "True >198.51.100.7" }, seen);
+        }
+
+        [Fact]
         public void FileViewerSaysWhenItIsDisabled()
         {
             GlobalObjects.settings.FileViewerEnabled = false;

@@ -72,6 +72,25 @@ namespace MediaServer.Tests
         }
 
         /// <summary>
+        /// Points the server's public address look-up at a one-time local answer of address.
+        /// </summary>
+        public static TcpListener PublicAddress(string address)
+        {
+            TcpListener echo = new TcpListener(IPAddress.Loopback, 0);
+            echo.Start();
+            Server.Server.IPEchoServer = "127.0.0.1:" + ((IPEndPoint)echo.LocalEndpoint).Port;
+            echo.BeginAcceptTcpClient(r =>
+            {
+                using (TcpClient client = echo.EndAcceptTcpClient(r))
+                {
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\nb\r\n" + address + "\r\n0\r\n\r\n");
+                    client.GetStream().Write(reply, 0, reply.Length);
+                }
+            }, null);
+            return echo;
+        }
+
+        /// <summary>
         /// A library file holding only these watch folders of type All.
         /// </summary>
         public static string LibaryWithFolders(params string[] folders)
