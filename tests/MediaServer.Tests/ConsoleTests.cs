@@ -229,7 +229,7 @@ namespace MediaServer.Tests
                 panel.CreateControl();
                 ComboBox drives = UI.Field<ComboBox>(panel, "driveCombo");
                 ListBox channels = UI.Field<ListBox>(panel, "listBox1");
-                drives.SelectedItem = drive.Root;
+                Assert.Equal("", UI.ClosingModals(() => drives.SelectedItem = drive.Root));
                 Assert.Equal(new[] { "On The Drive" }, channels.Items.Cast<object>().Select(i => i.ToString()));
                 Assert.Contains("File not found.", UI.ClosingModals(() => drives.SelectedItem = "/"));
                 Assert.Empty(channels.Items);

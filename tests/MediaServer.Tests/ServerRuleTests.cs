@@ -64,7 +64,7 @@ namespace MediaServer.Tests
             saved.FileViewerEnabled = true;
             saved.ImportItunes = true;
             saved.ImportWindowsMediaPlayer = true;
-            saved.PSPManagerEnabled = false;
+            saved.PSPManagerEnabled = true;
             saved.RSS_IMAGE_MUSIC = "/images/m.png";
             saved.RSS_TITLE_VIDEO = "Clips";
             saved.WMAClearCache = true;
@@ -78,6 +78,7 @@ namespace MediaServer.Tests
 
             Settings loaded = new Settings();
             loaded.LoadFromFile(file);
+            Assert.Equal(new object[] { 8123, true, "p" }, new object[] { loaded.Port, loaded.PSPManagerEnabled, loaded.Password });
             foreach (PropertyInfo property in typeof(Settings).GetProperties())
                 Assert.Equal(property.GetValue(saved), property.GetValue(loaded));
         }
