@@ -4,7 +4,8 @@ using System.Windows.Forms;
 namespace MediaServer
 {
     /// <summary>
-    /// The splash shown while the program starts: the current step and its progress.
+    /// The splash shown while the program starts: the current step and its progress. Main runs
+    /// before the message loop, so setting either one paints the window at once.
     /// </summary>
     public class StartUpForm : Form
     {
@@ -32,7 +33,7 @@ namespace MediaServer
         public string Caption
         {
             get { return caption.Text; }
-            set { caption.Text = value; Refresh(); }
+            set { caption.Text = value; Application.DoEvents(); }
         }
 
         /// <summary>
@@ -41,7 +42,7 @@ namespace MediaServer
         public int Value
         {
             get { return progress.Value; }
-            set { progress.Value = value; Refresh(); }
+            set { progress.Value = value; Application.DoEvents(); }
         }
     }
 }
