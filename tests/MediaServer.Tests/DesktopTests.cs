@@ -211,10 +211,6 @@ namespace MediaServer.Tests
                 Assert.Equal(new[] { "Open", "Settings", "Exit" }, tray.Select(i => i.Text));
                 tray[0].PerformClick();
                 Assert.True(g.Visible);
-                tray[1].PerformClick();
-                Form settings = Application.OpenForms.Cast<Form>().Last();
-                Assert.IsType<FirstTime>(settings);
-                settings.Close();
 
                 ToolStripMenuItem plugins = (ToolStripMenuItem)g.MainMenuStrip.Items[1];
                 Assert.Equal("Recorder 2.5 by Tester", plugins.DropDownItems[0].Text);
@@ -225,18 +221,26 @@ namespace MediaServer.Tests
                 try
                 {
                     Environment.CurrentDirectory = dir;
+                    Program.server.Start(Make.FreePort());
+                    tray[1].PerformClick();
+                    FirstTime settings = Application.OpenForms.OfType<FirstTime>().Last();
+                    int port = Make.FreePort();
+                    UI.Field<NumericUpDown>(settings, "port").Value = port;
+                    UI.Find<Button>(settings, b => b.Text == "Save").PerformClick();
+                    new System.Net.Sockets.TcpClient("127.0.0.1", port).Close();
+                    Assert.Contains("\n" + port + "\n", File.ReadAllText("settings.dat").Replace("\r", ""));
+
                     Save_Load.LibaryFile = "Libary.dat";
                     Directory.CreateDirectory("Cache");
                     File.WriteAllText("Cache/old.mp3", "mp3");
                     GlobalObjects.settings.WMAClearCache = true;
-                    Program.server.Start(Make.FreePort());
                     tray[2].PerformClick();
                     // Takes up the quit message that Exit posts, which would end the next modal window.
                     Application.DoEvents();
                     Assert.False(Program.server.IsUp);
                     Assert.Equal(new[] { "ConfigMenu", "Remove" }, plugin.Calls);
                     Assert.Empty(Directory.GetFiles("Cache"));
-                    Assert.True(File.Exists("settings.dat") && File.Exists("Libary.dat"));
+                    Assert.True(File.Exists("Libary.dat"));
                 }
                 finally
                 {
