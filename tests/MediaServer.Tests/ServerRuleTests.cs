@@ -26,6 +26,13 @@ namespace MediaServer.Tests
                 Assert.Equal(200, run.Get("/", "Authorization: Basic " + basic + "\r\n").Status);
                 Assert.Equal(401, run.Get("/", "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:wrong")) + "\r\n").Status);
                 Assert.Equal(200, run.Get("/index.html?pass=" + basic).Status);
+
+                Response feed = run.Get("/XML/music.html");
+                Assert.Equal(401, feed.Status);
+                Assert.Null(feed.Header("Location"));
+                Assert.Equal(302, run.Get("/XML/music.html", "Authorization: Basic " + basic + "\r\n").Status);
+                Assert.Equal(302, run.Get("/XML/music.html?pass=" + basic).Status);
+                Assert.Equal(401, run.Get("/MEDIA/0/a.mp3").Status);
             }
         }
 

@@ -303,7 +303,7 @@ namespace MediaServer.Server
                 #endregion
                 #region Write Header
                 PSPMain.ClientInfo info2 = makeInfo();
-                if (System.Environment.OSVersion.Platform != System.PlatformID.Win32Windows)
+                if (System.Environment.OSVersion.Platform != System.PlatformID.Win32Windows && statusCode != PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
                 {
                     for (int i = 0; i < GlobalObjects.plugins.Length; i++)
                     {
@@ -329,7 +329,7 @@ namespace MediaServer.Server
                 }
 
                 // do the file creators
-                if (File == null && statusCode != PSPMain.ServerEnum.HTTP_Code.http_302 && statusCode != PSPMain.ServerEnum.HTTP_Code.http_500_InternalError)
+                if (File == null && statusCode != PSPMain.ServerEnum.HTTP_Code.http_302 && statusCode != PSPMain.ServerEnum.HTTP_Code.http_500_InternalError && statusCode != PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
                 {
                     if (new GetMedia.Get().CreatesFile(file))
                         File = new GetMedia.Get().CreateFile(ref info2);
