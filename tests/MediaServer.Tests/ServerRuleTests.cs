@@ -33,6 +33,10 @@ namespace MediaServer.Tests
                 Assert.Equal(302, run.Get("/XML/music.html", "Authorization: Basic " + basic + "\r\n").Status);
                 Assert.Equal(302, run.Get("/XML/music.html?pass=" + basic).Status);
                 Assert.Equal(401, run.Get("/MEDIA/0/a.mp3").Status);
+
+                Assert.Contains("/creatAuto.html?pass=" + basic + "\">Advanced</a>", run.Get("/LIST/?pass=" + basic).Text);
+                Assert.Equal(200, run.Get("/creatAuto.html?pass=" + basic).Status);
+                Assert.Equal(200, run.Get("/LIST/getAutoList.xml?Album=x&Title=t&pass=" + Uri.EscapeDataString(basic)).Status);
             }
         }
 

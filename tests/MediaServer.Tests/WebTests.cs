@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
@@ -183,6 +184,16 @@ namespace MediaServer.Tests
             Assert.Contains(">Album Y</A></td><td>1</td>", run.Get("/LIST/getAutoRssMenu.html?by=alb").Text);
             XElement auto = XDocument.Parse(run.Get("/LIST/getAutoList.xml?Artist=Artist%20One&Title=Artist%20One").Text).Root.Element("channel");
             Assert.Equal(new[] { "Song A", "Wma Song" }, auto.Elements("item").Select(i => (string)i.Element("title")).OrderBy(t => t));
+
+            Response advanced = follow(Regex.Match(menu, "href = \"([^\"]*)\">Advanced").Groups[1].Value);
+            Assert.Equal(200, advanced.Status);
+            foreach (string filter in new[] { "Artist", "Album" })
+                Assert.Contains("<form action=\"/LIST/getAutoList.xml\" method=\"get\">" + filter + ": <input name=\"" + filter + "\"> Title: <input name=\"Title\">", advanced.Text);
+            XElement byArtist = XDocument.Parse(run.Get("/LIST/getAutoList.xml?Artist=Artist+One&Title=My+Mix").Text).Root.Element("channel");
+            Assert.Equal("My Mix", (string)byArtist.Element("title"));
+            Assert.Equal(new[] { "Song A", "Wma Song" }, byArtist.Elements("item").Select(i => (string)i.Element("title")).OrderBy(t => t));
+            XElement byAlbum = XDocument.Parse(run.Get("/LIST/getAutoList.xml?Album=Album+Y&Title=Y").Text).Root.Element("channel");
+            Assert.Equal(new[] { "Song B" }, byAlbum.Elements("item").Select(i => (string)i.Element("title")));
         }
 
         [Fact]
