@@ -40,7 +40,7 @@ namespace MediaServer.Tests
             {
                 using (Graphics g = Graphics.FromImage(image))
                     g.Clear(Color.FromArgb(width % 256, height % 256, 90));
-                image.Save(path, path.EndsWith(".png") ? ImageFormat.Png : ImageFormat.Jpeg);
+                image.Save(path, path.EndsWith(".png") ? ImageFormat.Png : path.EndsWith(".gif") ? ImageFormat.Gif : path.EndsWith(".bmp") ? ImageFormat.Bmp : ImageFormat.Jpeg);
             }
             return path;
         }

@@ -25,6 +25,8 @@ namespace MediaServer.Tests
             Make.Audio(Path.Combine(Media, "c.wma"), "Wma Song", "Artist One", "Album Z");
             Make.Image(Path.Combine(Media, "p1.jpg"), 640, 480);
             Make.Image(Path.Combine(Media, "p2.png"), 300, 600);
+            Make.Image(Path.Combine(Media, "p3.gif"), 90, 60);
+            Make.Image(Path.Combine(Media, "p4.bmp"), 70, 50);
             Make.Image(Path.Combine(Directory.CreateDirectory(Path.Combine(Media, "one")).FullName, "same.jpg"), 50, 40);
             Make.Image(Path.Combine(Directory.CreateDirectory(Path.Combine(Media, "two")).FullName, "same.jpg"), 60, 30);
             Make.Text(Path.Combine(Media, "v1.mp4"), "video bytes");
@@ -201,6 +203,10 @@ namespace MediaServer.Tests
         {
             string page = run.Get("/photoviewer.html").Text;
             Assert.Contains("<A HREF=\"/MEDIA/0/p1.jpg?s=480\"><IMG SRC=\"/MEDIA/0/p1.jpg?s=100\"></A>", page);
+            Assert.Contains("/MEDIA/0/p3.gif?s=100", page);
+            foreach (Match link in Regex.Matches(page, "(?:HREF|SRC)=\"(/MEDIA/[^\"]*s=(\\d+))\""))
+                using (var photo = run.Get(link.Groups[1].Value).Image())
+                    Assert.InRange(Math.Max(photo.Width, photo.Height), 1, int.Parse(link.Groups[2].Value));
             using (var screen = run.Get("/MEDIA/0/p1.jpg?s=480").Image())
                 Assert.Equal(480, screen.Width);
             Response background = run.Get("/photoview.jpg");

@@ -7,7 +7,7 @@ namespace PSPMain.Media {
     public static class MediaFormats {
         static string[][] extensions = new string[][] {
             new string[] { "mp3", "wma", "wav", "m4a" },
-            new string[] { "jpg", "png", "gif", "bmp" },
+            new string[] { "jpg", "png", "gif" },
             new string[] { "mp4", "avi", "m4v" },
             new string[] { "m3u", "mpl", "wpl" },
             new string[] { "swf" }
