@@ -95,10 +95,11 @@ namespace MediaServer.Tests
             MediaLibary.AddItem(loose, true);
             MediaLibary.AddItem(loose, true);
             MediaLibary.AddItem(Path.Combine(dir, "notes.txt"), true);
-            Assert.Equal(new[] { "loose.mp3" }, Library.Column("Name"));
+            MediaLibary.AddItem(Make.Audio(Path.Combine(dir, "s1.mp3"), "By Hand", "Artist", "Album"), true);
+            Assert.Equal(new[] { "loose.mp3", "s1.mp3" }, Library.Column("Name"));
 
             MediaLibary.FolderManager.addFolder(dir, WatchFolderType.Audio);
-            Assert.Equal(new[] { "loose.mp3", "song.mp3" }, Library.Column("Name"));
+            Assert.Equal(new[] { "loose.mp3", "s1.mp3", "song.mp3" }, Library.Column("Name"));
             File.Copy(song, Path.Combine(dir, "copied.mp3"));
             Assert.True(Make.WaitFor(() => Library.Column("Name").Contains("copied.mp3")));
             File.Delete(song);
@@ -106,14 +107,16 @@ namespace MediaServer.Tests
 
             DataRow folder = MediaLibary.FolderManager.Table.Rows[0];
             MediaLibary.FolderManager.changeFolder(new changeFolder(MediaLibary.FolderManager.getFolder(folder), WatchFolderType.Photo, folder));
-            Assert.Equal(new[] { "loose.mp3", "photo.jpg" }, Library.Column("Name"));
+            Assert.Equal(new[] { "loose.mp3", "photo.jpg", "s1.mp3" }, Library.Column("Name"));
             Assert.Equal("Photo", folder["Type"]);
 
             DataRow row = MediaLibary.MediaTable.Select("Name = 'photo.jpg'")[0];
             MediaLibary.RemoveItem(ref row, true);
             MediaLibary.FolderManager.changeFolder(new changeFolder(MediaLibary.FolderManager.getFolder(folder), WatchFolderType.All, folder));
-            Assert.Equal(new[] { "copied.mp3", "loose.mp3" }, Library.Column("Name"));
+            Assert.Equal(new[] { "copied.mp3", "loose.mp3", "s1.mp3" }, Library.Column("Name"));
             Assert.Equal(new object[] { photo }, MediaLibary.removedList.ToArray());
+            MediaLibary.FolderManager.removeFolder(folder);
+            Assert.Equal(new[] { "loose.mp3", "s1.mp3" }, Library.Column("Name"));
         }
 
         [Fact]

@@ -47,11 +47,12 @@ namespace MediaServer.WatchFolder {
         }
 
         /// <summary>
-        /// Takes every item under this folder out of the library (not onto the removed list).
+        /// Takes every item under this folder out of the library (not onto the removed list),
+        /// except files added by hand (on MediaLibary.addedList).
         /// </summary>
         public void removeItems() {
             string prefix = path.TrimEnd('/', '\\');
-            removeWhere(delegate(string p) { return p.StartsWith(prefix + "/") || p.StartsWith(prefix + "\\"); });
+            removeWhere(delegate(string p) { return (p.StartsWith(prefix + "/") || p.StartsWith(prefix + "\\")) && !MediaLibary.addedList.Contains(p); });
         }
 
         private void removeWhere(System.Predicate<string> match) {
