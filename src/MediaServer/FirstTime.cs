@@ -14,7 +14,7 @@ namespace MediaServer
 
         public FirstTime()
         {
-            Text = "PSP Media Server Settings";
+            Text = "Media Server Settings";
             ClientSize = new Size(420, 480);
             StartPosition = FormStartPosition.CenterScreen;
             PropertyGrid grid = new PropertyGrid();

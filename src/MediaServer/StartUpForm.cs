@@ -20,7 +20,7 @@ namespace MediaServer
             BackColor = Color.FromArgb(17, 49, 129);
             ClientSize = new Size(360, 110);
             Label title = new Label();
-            title.Text = "PSP Media Server";
+            title.Text = "Media Server";
             title.Font = new Font(Font.FontFamily, 16, FontStyle.Italic);
             title.ForeColor = Color.White;
             title.SetBounds(12, 10, 336, 32);

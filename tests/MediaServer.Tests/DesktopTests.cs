@@ -36,7 +36,7 @@ namespace MediaServer.Tests
         [Fact]
         public void FirstRunShowsTheSettingsWindowUntilItIsSaved()
         {
-            string search = "search --onlyvisible --name '^PSP Media Server Settings$'";
+            string search = "search --onlyvisible --name '^Media Server Settings$'";
             using (ProgramRun run = new ProgramRun(null, null))
             {
                 Assert.True(Make.WaitFor(() => Make.Run("xdotool", search) == 0), run.Output);

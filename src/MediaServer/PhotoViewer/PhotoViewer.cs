@@ -25,7 +25,7 @@ namespace MediaServer.PhotoViewer
                 Properties.Resources.photoview.Save(image, ImageFormat.Jpeg);
                 return image;
             }
-            HTMLMenu menu = new HTMLMenu("PSP Media Server: Photo Viewer", "Select the photo you want.", info.ClientKind);
+            HTMLMenu menu = new HTMLMenu("Media Server: Photo Viewer", "Select the photo you want.", info.ClientKind);
             menu.addHeader("Photo", "Name");
             foreach (DataRow row in info.MediaTable.Select("Type ='Photo'", "Title ASC"))
             {
