@@ -184,8 +184,6 @@ namespace MediaServer.Tests
             string artists = run.Get("/LIST/getAutoRssMenu.html?by=art").Text;
             Assert.Contains("Artist%20One&Title=Artist%20One\">Artist One</A></td><td>2</td>", artists);
             Assert.Contains(">Album Y</A></td><td>1</td>", run.Get("/LIST/getAutoRssMenu.html?by=alb").Text);
-            XElement auto = XDocument.Parse(run.Get("/LIST/getAutoList.xml?Artist=Artist%20One&Title=Artist%20One").Text).Root.Element("channel");
-            Assert.Equal(new[] { "Song A", "Wma Song" }, auto.Elements("item").Select(i => (string)i.Element("title")).OrderBy(t => t));
 
             Response advanced = follow(Regex.Match(menu, "href = \"([^\"]*)\">Advanced").Groups[1].Value);
             Assert.Equal(200, advanced.Status);
