@@ -60,6 +60,7 @@ namespace MediaServer
         public static void AddItem(string path, bool addToAddList)
         {
             if (!File.Exists(path)) return;
+            lock (mediaTable)
             {
                 if (MediaFormats.IsSupported(path))
                 {
@@ -148,7 +149,8 @@ namespace MediaServer
         public static void RemoveItem(ref DataRow d, bool addToIgnoreList)
         {
             if(addToIgnoreList) addToRemoveList(MediaItem.getMediaItemFormDataRow(d).FilePath);
-            MediaTable.Rows.Remove(d);
+            lock (mediaTable)
+                MediaTable.Rows.Remove(d);
         }
 
        
@@ -214,7 +216,7 @@ namespace MediaServer
         private class addFileToTable
         {
             private Thread t;
-            public readonly ArrayList array = new ArrayList();
+            public readonly ArrayList array = ArrayList.Synchronized(new ArrayList());
 
             public addFileToTable()
             {

@@ -409,9 +409,10 @@ namespace MediaServer
             /// </summary>
             public void SaveToFile(string filepath)
             {
+                FileStream fs = null;
                 try
                 {
-                    FileStream fs = new FileStream(filepath, FileMode.Create);
+                    fs = new FileStream(filepath, FileMode.Create);
 
                     StreamWriter sr = new StreamWriter(fs);
 
@@ -469,13 +470,18 @@ namespace MediaServer
                     sr.WriteLine(useHTTPauthenticationForRSS);
 
                     sr.WriteLine((int)mode);
-                    // Close also closes the underlying FileStream. It is never reached after an
-                    // exception, so the file handle stays open in that case.
+                    // Close also closes the underlying FileStream; after an exception the catch
+                    // closes the FileStream instead.
                     sr.Flush();
                     sr.Close();
                 }
                 catch
                 {
+                    try
+                    {
+                        fs.Close();
+                    }
+                    catch { }
                 }
             }
         }

@@ -35,35 +35,35 @@ namespace MediaServer
                 {
                     // The XML is scanned line by line rather than parsed, so this only works while
                     // each Location key and its string value sit on one line.
-                    StreamReader r = new StreamReader(File.OpenRead(iTunesLibraryFileloc));
-                    while (!r.EndOfStream)
-                    {
-                        // Tab characters are stripped so the StartsWith test matches however
-                        // deeply the plist line is indented.
-                        string line = r.ReadLine().Replace("	", "");
-                        if (line.StartsWith("<key>Location</key>"))
+                    using (StreamReader r = new StreamReader(File.OpenRead(iTunesLibraryFileloc)))
+                        while (!r.EndOfStream)
                         {
-                            // 27 is the length of "<key>Location</key><string>", so the substring
-                            // starts at the URL itself.
-                            string file = line.Substring(line.IndexOf("<key>Location</key><string>") + 27).Replace("</string>", "");
-                            if (file.StartsWith("file://localhost/"))
+                            // Tab characters are stripped so the StartsWith test matches however
+                            // deeply the plist line is indented.
+                            string line = r.ReadLine().Replace("	", "");
+                            if (line.StartsWith("<key>Location</key>"))
                             {
-                                // On Windows a drive follows "localhost/" ("C:/..."); elsewhere the
-                                // path starts at the root, so its leading '/' is kept.
-                                file = (Path.DirectorySeparatorChar == '/' ? file.Substring(16) : file.Substring(17).Replace("/", @"\")).Replace("%20", " ");
-                                bool AddFile = false;
-                                if (PSPMain.Media.MediaFormats.IsSupported(file))
+                                // 27 is the length of "<key>Location</key><string>", so the substring
+                                // starts at the URL itself.
+                                string file = line.Substring(line.IndexOf("<key>Location</key><string>") + 27).Replace("</string>", "");
+                                if (file.StartsWith("file://localhost/"))
                                 {
-                                    AddFile = true;
-                                }                                
-                                if (AddFile && File.Exists(file))
-                                {
-                                    items.Add(file);
-                                }
+                                    // On Windows a drive follows "localhost/" ("C:/..."); elsewhere the
+                                    // path starts at the root, so its leading '/' is kept.
+                                    file = (Path.DirectorySeparatorChar == '/' ? file.Substring(16) : file.Substring(17).Replace("/", @"\")).Replace("%20", " ");
+                                    bool AddFile = false;
+                                    if (PSPMain.Media.MediaFormats.IsSupported(file))
+                                    {
+                                        AddFile = true;
+                                    }                                
+                                    if (AddFile && File.Exists(file))
+                                    {
+                                        items.Add(file);
+                                    }
 
+                                }
                             }
                         }
-                    }
                     object[] files = items.ToArray();
                     PSPMain.Media.MediaItem[] mediafiles = new PSPMain.Media.MediaItem[files.Length];
                     for (int i = 0; i < files.Length; i++)

@@ -16,9 +16,11 @@ namespace MediaServer.Tests
         [Fact]
         public void BannedAddressesAndCredentials()
         {
-            using (ProgramRun run = new ProgramRun(s => { s.BannedIps = new[] { "127.0.0.2" }; s.UserName = "user"; s.Password = "secret"; }, null))
+            using (ProgramRun run = new ProgramRun(s => { s.BannedIps = new[] { "127.0.0.2" }; s.BlockRomoteConnections = true; s.UserName = "user"; s.Password = "secret"; }, null))
             {
                 Assert.Equal(0, run.Get("/", from: "127.0.0.2").Status);
+                // Not banned, but another address than this machine's, naming this one as Host.
+                Assert.Equal(0, run.Get("/", from: "127.0.0.4").Status);
                 Response refused = run.Get("/");
                 Assert.Equal(401, refused.Status);
                 Assert.Equal("Basic realm=\"PSP_Media\"", refused.Header("WWW-Authenticate"));
@@ -171,6 +173,8 @@ namespace MediaServer.Tests
             Assert.Equal("198.51.100.7", server.GateWayIpNoPort);
             echo.Stop();
             Assert.Equal(new[] { "False >" + local, "True >198.51.100.7" }, seen);
+            // A server that never started stops without error.
+            server.Stop();
         }
 
         [Fact]

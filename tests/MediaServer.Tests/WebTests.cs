@@ -257,12 +257,11 @@ namespace MediaServer.Tests
         }
 
         [Fact]
-        public void FolderWithPasswordFileAsksForItsPassFile()
+        public void FolderWithPasswordFileAsksForItsCredentials()
         {
             string secret = Directory.CreateDirectory(run.Path("Host/secret")).FullName;
             Make.Text(Path.Combine(secret, "page.html"), "hidden");
-            Make.Text(Path.Combine(secret, "password.txt"), "");
-            Make.Text(Path.Combine(secret, ".pass"), "user2\npass2\n");
+            Make.Text(Path.Combine(secret, "password.txt"), "user2\npass2\n");
             Response refused = run.Get("/secret/page.html");
             Assert.Equal(401, refused.Status);
             Assert.Equal("Basic realm=\"PSP_Media\"", refused.Header("WWW-Authenticate"));

@@ -121,9 +121,9 @@ namespace MediaServer.Server
         /// </summary>
         public void Stop()
         {
-            // The lock keeps the list from changing while the loop goes through it, so removal is
-            // left to the Clear after the loop.
-            lock (clientArray)
+            // The lock is the one the synchronized list takes, so it keeps the list from changing
+            // while the loop goes through it; removal is left to the Clear after the loop.
+            lock (clientArray.SyncRoot)
             {
                 foreach (Thread connection in clientArray)
                 {
@@ -134,8 +134,9 @@ namespace MediaServer.Server
                 clientArray.Clear();
                 callConnectionChangedEvent(false);
                 // Stopping the listener makes AcceptSocket throw in the listen thread, and the
-                // general catch there ends that thread.
-                listener.Stop();
+                // general catch there ends that thread. There is no listener before the first Start.
+                if (listener != null)
+                    listener.Stop();
                 callStatusChangedEvent("Stopped", false);
                 started = false;
             }

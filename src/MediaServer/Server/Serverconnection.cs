@@ -215,7 +215,7 @@ namespace MediaServer.Server
                 file = System.Web.HttpUtility.UrlDecode(file,Encoding.UTF8);
                 if (GlobalObjects.settings.BlockRomoteConnections)
                 {
-                    if (!ip.StartsWith("127.0.0.1") && !ip.StartsWith(Program.server.LocalIp))
+                    if (!clientIP.StartsWith("127.0.0.1:") && !clientIP.StartsWith(Program.server.LocalIpNoPort + ":"))
                     {
                         keep_alive = false;
                         soc.Close();
@@ -386,7 +386,7 @@ namespace MediaServer.Server
                             pass2 = "<NOACCESS>";
                             try
                             {
-                                StreamReader temp = new System.IO.StreamReader(new FileStream(new FileInfo(file).Directory + "\\.pass", FileMode.Open, FileAccess.Read, FileShare.Read));
+                                StreamReader temp = new System.IO.StreamReader(new FileStream(new FileInfo(file).Directory + "\\password.txt", FileMode.Open, FileAccess.Read, FileShare.Read));
                                 if (!temp.EndOfStream)
                                     user2 = temp.ReadLine();
                                 if (!temp.EndOfStream)
@@ -453,6 +453,8 @@ namespace MediaServer.Server
                 if (statusCode == PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
                 {
                     HeaderWriter.WriteLine("WWW-Authenticate: Basic realm=\"PSP_Media\"");
+                    if (File != null)
+                        File.Close();
                     File = new MemoryStream();
                     StreamWriter fw = new StreamWriter(File);
                     fw.WriteLine("Unauthorized");
@@ -511,7 +513,7 @@ namespace MediaServer.Server
                 {
                     BinaryReader input = new BinaryReader(File);
                     long length = 0;
-                    if (endseek > 0)
+                    if (endseek >= 0)
                         length = endseek - startseek;
                     else
                         length = File.Length - 1;
@@ -554,6 +556,8 @@ namespace MediaServer.Server
                     File.Close();
 
                 }
+                else
+                    File.Close();
                 #endregion
             }
             catch (IOException ioex)

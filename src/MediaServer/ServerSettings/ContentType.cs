@@ -48,18 +48,20 @@ namespace MediaServer.ServerSettings
        public static void Save(string filePath)
        {
           try{ 
-               StreamWriter KeyWriter= new StreamWriter(new FileStream(filePath, FileMode.Create));
-               KeyWriter.WriteLine("#Content-Types");
-                lock(list)
+               using (StreamWriter KeyWriter= new StreamWriter(new FileStream(filePath, FileMode.Create)))
                {
-                    foreach (object o in list)
-                    {
-                        KeyWriter.WriteLine(((ContentType)o).ext );
-                        KeyWriter.WriteLine( ((ContentType)o).content_type);
-                    }
+                   KeyWriter.WriteLine("#Content-Types");
+                   lock(list)
+                   {
+                        foreach (object o in list)
+                        {
+                            KeyWriter.WriteLine(((ContentType)o).ext );
+                            KeyWriter.WriteLine( ((ContentType)o).content_type);
+                        }
+                   }
+                   KeyWriter.Flush();
+                   KeyWriter.Close();
                }
-               KeyWriter.Flush();
-               KeyWriter.Close();
           }catch{}
        }
 
@@ -71,19 +73,22 @@ namespace MediaServer.ServerSettings
        {
            try
            {
-                StreamReader str = new StreamReader(new FileStream(filePath, FileMode.Open));
-                if(str.ReadLine()!="#Content-Types"){str.Close();return;}
-                // The list is replaced rather than cleared, so a lock taken on the old list does
-                // not cover the new one.
-                list = new ArrayList();
+                using (StreamReader str = new StreamReader(new FileStream(filePath, FileMode.Open)))
+                {
+                    if(str.ReadLine()!="#Content-Types"){str.Close();return;}
+                    // The new list is filled before it replaces the old one, so readers see
+                    // either list whole.
+                    ArrayList loaded = new ArrayList();
                     while(str.EndOfStream==false)
                     {
                         // Reads lines in pairs; an odd trailing line yields an entry with a null
                         // content type.
                         ContentType type =new ContentType(str.ReadLine(),str.ReadLine());
-                        list.Add(type);
+                        loaded.Add(type);
                     }
-                str.Close();
+                    list = loaded;
+                    str.Close();
+                }
             }catch{}
        }
      }
