@@ -102,6 +102,10 @@ namespace MediaServer.Tests
                         {
                             UI.Call(w.Gui, "timer_Tick", null, EventArgs.Empty);
                             Assert.Empty(w.Gui.Controls.OfType<PSPManager>());
+                            // Enabled again with the same drives, it finds the console.
+                            GlobalObjects.settings.PSPManagerEnabled = true;
+                            UI.Call(w.Gui, "timer_Tick", null, EventArgs.Empty);
+                            Assert.Single(w.Gui.Controls.OfType<PSPManager>());
                         }
                     }
                     finally

@@ -157,6 +157,13 @@ namespace MediaServer.Tests
                 Assert.Contains("new.mpl", Library.Column("Name"));
                 Assert.Contains(created, MediaLibary.addedList.ToArray());
             }
+
+            // Entries relative to the list's folder, with real durations; one whose file is missing is left out.
+            string lists = Directory.CreateDirectory(Path.Combine(dir, "lists")).FullName;
+            Make.Audio(Path.Combine(lists, "c.mp3"), "Song C", "Artist", "Album");
+            PlayList relative = PlayList.FromFile(Make.Text(Path.Combine(lists, "rel.m3u"), "#EXTM3U\n#EXTINF:215,Song C\nc.mp3\n#EXTINF:5,\nmissing.mp3\n"));
+            Assert.Equal(new[] { "Song C" }, relative.Items.Select(i => i.SongTitle));
+            Assert.True(File.Exists(relative.Items[0].FilePath));
         }
 
         [Fact]

@@ -11,6 +11,7 @@ namespace MediaServer.PSP
     public class CHLIST_File
     {
         private CHLIST_Item[] items = new CHLIST_Item[0];
+        private readonly object itemsLock = new object();
       
         /// <summary>
         /// Gets the items from the CHLIST file as they were loaded by the constructor
@@ -35,7 +36,10 @@ namespace MediaServer.PSP
             FileStream fs = new FileStream(path, FileMode.Open);
             BinaryReader br = new BinaryReader(fs);
             if (getString(br.ReadBytes(4),0,4) != "CSFF")
+            {
+                br.Close();
                 throw new System.Exception("Invaild file.");
+            }
             // The signature is checked first, so this skip assumes a 4-byte header after it;
             // save() writes these 8 bytes as one block, "CSFF" then four fixed bytes.
             br.BaseStream.Seek(4, SeekOrigin.Current);  // skip the 4 header bytes that follow the signature
@@ -106,9 +110,8 @@ namespace MediaServer.PSP
         /// <param name="item">The item you want to add to the items list.</param>
         public void addItem(CHLIST_Item item)
         {
-            // The lock is taken on the array that addItem and remove then replace, so two callers
-            // can hold locks on different arrays at once.
-            lock (items)
+            // The lock is an object of its own, since addItem and remove replace the array.
+            lock (itemsLock)
             {
                 CHLIST_Item[] new_items = new CHLIST_Item[items.Length + 1];
                 for (int i = 0; i < items.Length; i++)
@@ -127,7 +130,7 @@ namespace MediaServer.PSP
         /// <param name="item">the item you would like to remove.</param>
         public void remove(CHLIST_Item item)
         {
-            lock (items)
+            lock (itemsLock)
             {
                 // The new array is one shorter, so the item must be present exactly once; a
                 // missing item overflows the copy, and a duplicate reference leaves an empty slot.
@@ -182,53 +185,55 @@ namespace MediaServer.PSP
             // FileMode.Create truncates the existing file, so a failure partway leaves a partial
             // list on disk.
             FileStream fs = new FileStream(path, FileMode.Create);
-            BinaryWriter bw = new BinaryWriter(fs);
-            // These bytes are "CSFF" followed by the four header bytes the constructor skips.
-            bw.Write(new byte[]{67, 83, 70, 70, 0, 1, 0, 0});
-            
-            foreach (CHLIST_Item item in items)
+            using (BinaryWriter bw = new BinaryWriter(fs))
             {
-                // This is the "CHAN" tag.
-                bw.Write(new byte[] { 67, 72, 65, 78 });
-                byte[] url = new byte[0], title = new byte[0], desc = new byte[0], copy = new byte[0], imag= new byte[0];
-                byte[] temp = null;
-                // Empty fields are left out entirely; on load a missing field stays as the item's
-                // default empty string.
-                if (item.url != "")
+                // These bytes are "CSFF" followed by the four header bytes the constructor skips.
+                bw.Write(new byte[]{67, 83, 70, 70, 0, 1, 0, 0});
+            
+                foreach (CHLIST_Item item in items)
                 {
-                    temp = getByte(item.url);
-                    url = addByteArray(addByteArray(getByte("URL "), BitConverter.GetBytes(temp.Length)), temp);
-                }
-                if (item.title != "")
-                {
-                    temp = getByte(item.title);
-                    title = addByteArray(addByteArray(getByte("TITL"), BitConverter.GetBytes(temp.Length)), temp);
-                }
-                if (item.desc != "")
-                {
-                    temp = getByte(item.desc);
-                    desc = addByteArray(addByteArray(getByte("DESC"), BitConverter.GetBytes(temp.Length)), temp);
-                }
-                if (item.copy != "")
-                {
-                    temp = getByte(item.copy);
-                    copy = addByteArray(addByteArray(getByte("COPY"), BitConverter.GetBytes(temp.Length)), temp);
-                }
-                if (item.imag != "")
-                {
-                    temp = getByte(item.imag);
-                    imag = addByteArray(addByteArray(getByte("IMAG"), BitConverter.GetBytes(temp.Length)), temp);
-                }
+                    // This is the "CHAN" tag.
+                    bw.Write(new byte[] { 67, 72, 65, 78 });
+                    byte[] url = new byte[0], title = new byte[0], desc = new byte[0], copy = new byte[0], imag= new byte[0];
+                    byte[] temp = null;
+                    // Empty fields are left out entirely; on load a missing field stays as the item's
+                    // default empty string.
+                    if (item.url != "")
+                    {
+                        temp = getByte(item.url);
+                        url = addByteArray(addByteArray(getByte("URL "), BitConverter.GetBytes(temp.Length)), temp);
+                    }
+                    if (item.title != "")
+                    {
+                        temp = getByte(item.title);
+                        title = addByteArray(addByteArray(getByte("TITL"), BitConverter.GetBytes(temp.Length)), temp);
+                    }
+                    if (item.desc != "")
+                    {
+                        temp = getByte(item.desc);
+                        desc = addByteArray(addByteArray(getByte("DESC"), BitConverter.GetBytes(temp.Length)), temp);
+                    }
+                    if (item.copy != "")
+                    {
+                        temp = getByte(item.copy);
+                        copy = addByteArray(addByteArray(getByte("COPY"), BitConverter.GetBytes(temp.Length)), temp);
+                    }
+                    if (item.imag != "")
+                    {
+                        temp = getByte(item.imag);
+                        imag = addByteArray(addByteArray(getByte("IMAG"), BitConverter.GetBytes(temp.Length)), temp);
+                    }
                 
-                byte[] block = addByteArray(addByteArray(addByteArray(addByteArray(url,title),desc),copy),imag);
+                    byte[] block = addByteArray(addByteArray(addByteArray(addByteArray(url,title),desc),copy),imag);
                 
-                // The block length is the sum of all field records, each being 8 bytes plus its
-                // UTF-8 length; for example a 5-byte title alone gives 13.
-                bw.Write(BitConverter.GetBytes(block.Length));
-                bw.Write(block);
+                    // The block length is the sum of all field records, each being 8 bytes plus its
+                    // UTF-8 length; for example a 5-byte title alone gives 13.
+                    bw.Write(BitConverter.GetBytes(block.Length));
+                    bw.Write(block);
+                }
+                bw.Flush();
+                bw.Close();
             }
-            bw.Flush();
-            bw.Close();
         }
 
         private byte[] addByteArray(byte[] b1, byte[] b2)
@@ -272,21 +277,27 @@ namespace MediaServer.PSP
         /// <returns></returns>
         private static string getString(byte[] b, int start,int end)
         {
-            // Bytes above 127 are paired with the next byte and decoded as two-byte UTF-8, so a
-            // character needing three or four bytes is not read back whole; a lead byte at the end
-            // becomes '?'.
+            // A byte above 127 starts a UTF-8 sequence of two, three or four bytes, by its high
+            // bits; a sequence cut off by the end becomes '?'.
             char[] c = new char[end - start];
             for (int i = start; i < end; i++)
             {
                 char ch = '?';
                 if (b[i] > 127)
                 {
-                    // When a pair is consumed, i is advanced inside the expression, and the slot
-                    // for the second byte stays zero; those zeros are stripped below.
-                    if (i + 1 == end)
+                    int length = b[i] >= 0xF0 ? 4 : b[i] >= 0xE0 ? 3 : 2;
+                    // When a sequence is consumed, i is advanced to its last byte, its characters
+                    // fill the last slots, and the slots before them stay zero; those zeros are
+                    // stripped below.
+                    if (i + length > end)
                         ch = '?';
                     else
-                        ch = Encoding.UTF8.GetChars(new byte[] { b[i], b[i = i + 1] })[0];
+                    {
+                        char[] chars = Encoding.UTF8.GetChars(b, i, length);
+                        i += length - 1;
+                        Array.Copy(chars, 0, c, i + 1 - start - chars.Length, chars.Length - 1);
+                        ch = chars[chars.Length - 1];
+                    }
                 }
                 else
                     ch = (char)b[i];

@@ -53,8 +53,11 @@ namespace MediaServer.PSP
 			t.oldfile = source;
 			t.newfile = dest;
 			t.t = type.file;
-			toDo.Add(t);
-			init();
+			lock(toDo)
+			{
+				toDo.Add(t);
+				init();
+			}
 		}
 
 		public void CreateDir(string path, TreeNode n)
@@ -63,8 +66,11 @@ namespace MediaServer.PSP
 			t.node = n;
 			t.newfile = path;
 			t.t = type.folder;
-			toDo.Add(t);
-			init();	
+			lock(toDo)
+			{
+				toDo.Add(t);
+				init();
+			}
 		}
 
 		public bool Sending
@@ -74,13 +80,14 @@ namespace MediaServer.PSP
 
 		/// <summary>
 		/// A new thread starts only when no run is active; otherwise the running loop picks up the
-		/// added task.
+		/// added task. Callers hold the lock on toDo, and the flag is set here, so a second call
+		/// before the thread runs starts no second thread.
 		/// </summary>
 		private void init()
 		{
 			if(!_sending)
 			{
-							
+				_sending = true;
 				ThreadStart t = new ThreadStart(start);
 				this.thread = new Thread(t);
 				thread.Start();
@@ -91,16 +98,18 @@ namespace MediaServer.PSP
 
 		/// <summary>
 		/// Tasks added while this loop runs are picked up because Count is re-read each pass; the
-		/// whole list is cleared only after the last one.
+		/// tasks it went through are cleared only after the last one.
 		/// </summary>
 		private void start()
 		{
 			
 			this._sending = true;
 			task t;
-			for(int i = 0; i<toDo.Count; i++)
+			int i;
+			for(i = 0; i<toDo.Count; i++)
 			{
-				t = (task)toDo[i];
+				lock(toDo)
+					t = (task)toDo[i];
 				// A failing task is reported and the loop moves on, so one bad file does not stop
 				// the rest of the queue.
 				try
@@ -130,12 +139,14 @@ namespace MediaServer.PSP
 
 			}
 			// Clearing here resets indexes for the next run; tasks queued after the loop ended but
-			// before this point are dropped.
+			// before this point start a new run.
 			lock(toDo)
 			{
-				toDo.Clear();
+				toDo.RemoveRange(0, i);
+				_sending = false;
+				if(toDo.Count > 0)
+					init();
 			}
-			_sending = false;
 			if(this.callBack != null)
 				this.callBack(-1,1);
 

@@ -35,6 +35,8 @@ namespace MediaServer.PSP
 			{	
 				int len = this.devices.Length;
 				this.devices = new PSPDevice[0];
+				// Forgets the drive count, so enabling the manager again rescans.
+				this.oldcount = -1;
 				if(len != this.devices.Length)
 					this.OnChanged(false);
 			}
@@ -51,10 +53,9 @@ namespace MediaServer.PSP
 				// Cheap change check: a scan runs only when the number of logical drives differs
 				// from the last call, so swapping one drive for another in one step is not seen.
 				if(Environment.GetLogicalDrives().Length == this.oldcount) return;
-				oldcount = Environment.GetLogicalDrives().Length;
-				// oldcount is updated before this check, so enabling the manager later must go
-				// through settings_ServerStatusChanged to rescan.
+				// While the manager is disabled the count is not kept, so enabling it rescans.
 				if(GlobalObjects.settings.PSPManagerEnabled == false) return;
+				oldcount = Environment.GetLogicalDrives().Length;
 				MediaServer.PSP.DrivesInfo.VolumeDeviceClass volInfo = new MediaServer.PSP.DrivesInfo.VolumeDeviceClass();
 				ArrayList psps = new ArrayList();
 				ArrayList usbDevices = new ArrayList();
@@ -104,6 +105,8 @@ namespace MediaServer.PSP
 							if(x == devices.Length) break;
 						}
 					}
+					// Fewer PSP folders than name matches leave no empty slots.
+					Array.Resize(ref this.devices, x);
 				}
 				// Any non-increase, including no change, is reported as a removal.
 				if(len<this.devices.Length)

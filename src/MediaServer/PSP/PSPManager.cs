@@ -176,7 +176,10 @@ namespace MediaServer.PSP
 
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(ex.Message, "Could not add the channel.", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
                 }
             }
         }

@@ -44,46 +44,48 @@ namespace MediaServer.PlayLists
         //Saves
         public void Save(string filepath)
         {
-            StreamWriter s = new StreamWriter(new FileStream(filepath, FileMode.Create));
-            //Write Header
-            if (type == PlayListsType.playList_mpl)
+            using (StreamWriter s = new StreamWriter(new FileStream(filepath, FileMode.Create)))
             {
-                s.WriteLine("$MEDIA_LIST");
-                s.WriteLine(items.Length);
-                s.WriteLine("$LIST_TITLE:" + title);//TItle
-                if (iconFilePath.Replace(" ", "") != "") { s.WriteLine("$ICON:" + iconFilePath); }//Icon
-                int i = 0;
-                foreach (PlayListItem item in items)
+                //Write Header
+                if (type == PlayListsType.playList_mpl)
                 {
-                    //Write the Part here
-                    s.WriteLine("$TRACK:" + i++);
-                    if (item.SongTitle != "") { s.WriteLine("$TITLE:" + item.SongTitle); }
-                    if (item.SongAlbum != "") { s.WriteLine("$ALB:" + item.SongAlbum); }
-                    if (item.SongArtist != "") { s.WriteLine("$ART:" + item.SongArtist); }
-                    s.WriteLine("#" + item.FilePath);
-                }//End foreach
-            }//End if mpl
-            else if (type == PlayListsType.playList_m3u)
-            {
-                s.WriteLine("#EXTM3U");
-                foreach (PlayListItem item in items)
+                    s.WriteLine("$MEDIA_LIST");
+                    s.WriteLine(items.Length);
+                    s.WriteLine("$LIST_TITLE:" + title);//TItle
+                    if (iconFilePath.Replace(" ", "") != "") { s.WriteLine("$ICON:" + iconFilePath); }//Icon
+                    int i = 0;
+                    foreach (PlayListItem item in items)
+                    {
+                        //Write the Part here
+                        s.WriteLine("$TRACK:" + i++);
+                        if (item.SongTitle != "") { s.WriteLine("$TITLE:" + item.SongTitle); }
+                        if (item.SongAlbum != "") { s.WriteLine("$ALB:" + item.SongAlbum); }
+                        if (item.SongArtist != "") { s.WriteLine("$ART:" + item.SongArtist); }
+                        s.WriteLine("#" + item.FilePath);
+                    }//End foreach
+                }//End if mpl
+                else if (type == PlayListsType.playList_m3u)
                 {
-                    s.WriteLine("#EXTINF,-1," + item.SongTitle);
-                    s.WriteLine(item.FilePath);
+                    s.WriteLine("#EXTM3U");
+                    foreach (PlayListItem item in items)
+                    {
+                        s.WriteLine("#EXTINF,-1," + item.SongTitle);
+                        s.WriteLine(item.FilePath);
+                    }
                 }
+                else if (type == PlayListsType.playList_wpl)
+                {
+                    //In the future
+                    throw new Exception("WPL is not supported to save");
+                }
+                else
+                {
+                    s.Close();
+                    throw new Exception("Invalid Type to Save");
+                }
+                s.Flush();
+                s.Close(); 
             }
-            else if (type == PlayListsType.playList_wpl)
-            {
-                //In the future
-                throw new Exception("WPL is not supported to save");
-            }
-            else
-            {
-                s.Close();
-                throw new Exception("Invalid Type to Save");
-            }
-            s.Flush();
-            s.Close(); 
         }
 
         //Get File
@@ -106,7 +108,7 @@ namespace MediaServer.PlayLists
             //Go By it!
             if (type == PlayListsType.playList_mpl)
             {
-                if (s.ReadLine() != "$MEDIA_LIST") { throw new Exception("Not a valid file for its type"); }//Invalid
+                if (s.ReadLine() != "$MEDIA_LIST") { s.Close(); throw new Exception("Not a valid file for its type"); }//Invalid
                 int len = int.Parse(s.ReadLine());
                 p.Items = new PlayListItem[len];
 
@@ -154,20 +156,20 @@ namespace MediaServer.PlayLists
                                 p.Items[++track] = new PlayListItem();
                             }
                             doNotTouch = false;
-                            p.Items[track].FilePath = getFile(readLine.Substring(1), Directory.GetDirectoryRoot(filePath));
+                            p.Items[track].FilePath = getFile(readLine.Substring(1), Directory.GetParent(filePath).FullName);
                         }
                     }
                     //Fix Empty items
                     int count = 0;
                     for (int i = 0; i < p.items.Length; i++)
                     {
-                        if (p.items[i].FilePath != null) { count++; }
+                        if (p.items[i] != null && p.items[i].FilePath != null) { count++; }
                     }
                     PlayListItem[] newRun = new PlayListItem[count];
                     int j = 0;
                     for (int i = 0; i < p.items.Length; i++)
                     {
-                        if (p.items[i].FilePath != null)
+                        if (p.items[i] != null && p.items[i].FilePath != null)
                         {
                             newRun[j++] = p.items[i];
                         }
@@ -182,13 +184,13 @@ namespace MediaServer.PlayLists
                     }//End for
                     p.items = newRun;
                 }
-                catch { throw new Exception("Invalid mpl file"); }
+                catch { s.Close(); throw new Exception("Invalid mpl file"); }
                 
             }//End if playList_mpl
             else if (type == PlayListsType.playList_m3u)
             {
                 StreamReader sr = s;
-                if (sr.ReadLine() != "#EXTM3U") { throw new Exception("Not a valid file for its type"); }//Bad
+                if (sr.ReadLine() != "#EXTM3U") { s.Close(); throw new Exception("Not a valid file for its type"); }//Bad
                 //Count length
                 int length = 0;
                 while (sr.EndOfStream == false)
@@ -206,13 +208,16 @@ namespace MediaServer.PlayLists
                     if (readLine.StartsWith("#EXTINF"))
                     {
                         p.items[length] = new PlayListItem();
-                        p.items[length].SongTitle = readLine.Substring("#EXTINF,-1,".Length);
-                        p.items[length].FilePath = getFile(sr.ReadLine(), Directory.GetDirectoryRoot(filePath));
-                        length++;
+                        // The title follows the comma after the duration ("#EXTINF:215,Title").
+                        int comma = readLine.IndexOf(',', Math.Min(readLine.Length, "#EXTINF:".Length));
+                        p.items[length].SongTitle = comma < 0 ? "" : readLine.Substring(comma + 1);
+                        p.items[length].FilePath = getFile(sr.ReadLine(), Directory.GetParent(filePath).FullName);
+                        // An entry whose file is not found is dropped.
+                        if (p.items[length].FilePath == null) p.items[length] = null; else length++;
                     }
                 }
                 //Look for titles
-                for (int i = 0; i < p.items.Length; i++)
+                for (int i = 0; i < length; i++)
                 {
                     if (p.items[i].SongTitle == "")
                     {
