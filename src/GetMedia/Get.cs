@@ -66,18 +66,21 @@ namespace GetMedia
                             if (newWidth == 0)
                                 newWidth = 1;
                             Image.GetThumbnailImageAbort Callback = new Image.GetThumbnailImageAbort(ThumbnailCallback);
+                            Image original = image;
                             if (requestedSize > 100)
                             {
-                                image = ResizeBitmap(new Bitmap(image), newWidth, newHeight);
+                                using (Bitmap copy = new Bitmap(image))
+                                    image = ResizeBitmap(copy, newWidth, newHeight);
                             }
                             else
                             {
                                 image = image.GetThumbnailImage(newWidth, newHeight, Callback, IntPtr.Zero);
                             }
+                            original.Dispose();
                             streamer.Close();
                             MemoryStream ms = new MemoryStream();
-                            string ext = item.FilePath.Substring(item.FilePath.Length - 3).ToLower();
-                            if (ext == "jpg")
+                            string ext = Path.GetExtension(item.FilePath).TrimStart('.').ToLower();
+                            if (ext == "jpg" || ext == "jpeg")
                             {
                                 image.Save(ms, ImageFormat.Jpeg);
                             }
@@ -89,14 +92,21 @@ namespace GetMedia
                             {
                                 image.Save(ms, ImageFormat.Gif);
                             }
+                            else if (ext == "bmp")
+                            {
+                                image.Save(ms, ImageFormat.Bmp);
+                            }
                             else
                             {
+                                image.Dispose();
                                 return null;
                             }
+                            image.Dispose();
                             return ms;
                         }
                         catch
                         {
+                            streamer.Close();
                             info.StatusCode = ServerEnum.HTTP_Code.http_500_InternalError;
                             info.ContentType = "none_blank";
                             return null;

@@ -54,7 +54,7 @@ namespace MakeXML
             }
             else if (file.EndsWith("music.xml") || file.EndsWith("photo.xml") || file.EndsWith("video.xml") || file.EndsWith("all.xml"))
             {//XML
-                int.TryParse(file.Substring(0, file.IndexOf("/")), out xmlnum);
+                int.TryParse(file.Substring(0, Math.Max(file.IndexOf("/"), 0)), out xmlnum);
                 RequestType type = RequestType.all;
                 file = file.Substring(file.IndexOf("/") + 1);
                 switch (file)
@@ -357,18 +357,18 @@ namespace MakeXML
 
         private string makeRSSSafe(string s)
         {
-            return s.Replace("&", "&#38;");
+            return s.Replace("&", "&#38;").Replace("<", "&#60;").Replace(">", "&#62;");
         }
 
         private string makeRSSSafe(string s, bool useP)
         {
             if (useP == true)
             {
-                return s.Replace("&", "&#38;");//Replace & for description fieald...parser on psp does not like &/; fades
+                return s.Replace("&", "&#38;").Replace("<", "&#60;").Replace(">", "&#62;");//Replace & for description fieald...parser on psp does not like &/; fades
             }
             else
             {
-                return s.Replace("&", "&#38;");//Format Stuff
+                return s.Replace("&", "&#38;").Replace("<", "&#60;").Replace(">", "&#62;");//Format Stuff
             }
         }
 

@@ -65,8 +65,8 @@ namespace PSPMain
             int i;
 			string ret = "\n\0";
 			char[] chars = find.ToCharArray();
-			// A plain substring match, so var "id" also matches inside "vid=".
-			if( (i = find.IndexOf(var)) != -1)
+			// var matches a whole name, at the start or after a '&', followed by '='.
+			if( (i = ("&" + find).IndexOf("&" + var + "=")) != -1)
 			{
 				if((i = find.IndexOf("=",i)) != -1)
 				{

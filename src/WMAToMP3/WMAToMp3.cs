@@ -95,11 +95,11 @@ namespace WMAToMP3
                     }
                     try
                     {
-                        // If nothing was older than now, fileToDelete is "" and Delete throws. The
-                        // exception is swallowed and the loop runs again.
+                        // If nothing was older than now, fileToDelete is "" and Delete throws; then,
+                        // as when the file can't be deleted, trimming stops until the next call.
                         File.Delete(fileToDelete);
                     }
-                    catch { }
+                    catch { break; }
                 }
                 else
                 {
@@ -161,9 +161,11 @@ namespace WMAToMP3
                     process.Start();
                     // This blocks the client thread until the conversion finishes.
                     process.WaitForExit();
+                    int exitCode = process.ExitCode;
+                    process.Dispose();
 
                     // Any exit code other than 0 is a failed conversion and returns null.
-                    if (process.ExitCode != 0)
+                    if (exitCode != 0)
                     {
                         retStream = null;
                     }

@@ -178,6 +178,12 @@ namespace MediaServer.Tests
         }
 
         [Fact]
+        public void ArgumentsAreFoundByTheirWholeName()
+        {
+            Assert.Equal("100", ClientInfo.getFileArg("pass=abc&s=100", "s"));
+        }
+
+        [Fact]
         public void FileViewerSaysWhenItIsDisabled()
         {
             GlobalObjects.settings.FileViewerEnabled = false;

@@ -79,7 +79,7 @@ namespace PSPMain.Media {
                 url = url.Substring(7);
                 url = makeURLSafeOrNot(url, false);
                 int coyNumber = -1;
-                if (!int.TryParse(url.Substring(0, url.IndexOf('/')), out coyNumber))
+                if (url.IndexOf('/') < 0 || !int.TryParse(url.Substring(0, url.IndexOf('/')), out coyNumber))
                     return null;
                 url = url.Substring(url.LastIndexOf('/') + 1);
                 
