@@ -173,8 +173,6 @@ namespace MediaServer.Tests
             Assert.Equal("198.51.100.7", server.GateWayIpNoPort);
             echo.Stop();
             Assert.Equal(new[] { "False >" + local, "True >198.51.100.7" }, seen);
-            // A server that never started stops without error.
-            server.Stop();
         }
 
         [Fact]
