@@ -96,17 +96,16 @@ namespace MediaServer.Server
         }
         private void serve()
         {
-            Stream File = null;
+            Stream body = null;
             System.IO.Directory.SetCurrentDirectory(Application.StartupPath); //Code sa svaki URL za Thread baca na Home Direktorijum!!!!!!
             // do all the webserver stuff here!
-            NetworkStream Soc = new NetworkStream(soc);
-            BinaryWriter outStream = new BinaryWriter(Soc);
-            StreamReader inStream = new StreamReader(Soc);
-            StreamWriter os = new StreamWriter(Soc);
+            NetworkStream netStream = new NetworkStream(soc);
+            BinaryWriter outStream = new BinaryWriter(netStream);
+            StreamReader inStream = new StreamReader(netStream);
+            StreamWriter os = new StreamWriter(netStream);
             string redirectLocation = "";
             string user = "";
             string pass = "";
-            string pass_user = "";
             try
             {
                 String strLine;
@@ -302,7 +301,7 @@ namespace MediaServer.Server
                     statusCode = PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized;
                 #endregion
                 #region Write Header
-                PSPMain.ClientInfo info2 = makeInfo();
+                PSPMain.ClientInfo clientInfo = makeInfo();
                 if (System.Environment.OSVersion.Platform != System.PlatformID.Win32Windows && statusCode != PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
                 {
                     for (int i = 0; i < GlobalObjects.plugins.Length; i++)
@@ -315,11 +314,11 @@ namespace MediaServer.Server
                                 {
                                     if (((PSPMain.ICreateFilePlugin)(GlobalObjects.plugins[i].plugin)).CreatesFile(file))
                                     {
-                                        File = ((PSPMain.ICreateFilePlugin)(GlobalObjects.plugins[i].plugin)).CreateFile(ref info2);
-                                        statusCode = info2.StatusCode;
-                                        redirectLocation = info2.RedirectLocation;
-                                        ContentType = info2.ContentType;
-                                        clientType = info2.ClientKind;
+                                        body = ((PSPMain.ICreateFilePlugin)(GlobalObjects.plugins[i].plugin)).CreateFile(ref clientInfo);
+                                        statusCode = clientInfo.StatusCode;
+                                        redirectLocation = clientInfo.RedirectLocation;
+                                        ContentType = clientInfo.ContentType;
+                                        clientType = clientInfo.ClientKind;
                                         break;
                                     }
                                 }
@@ -329,37 +328,37 @@ namespace MediaServer.Server
                 }
 
                 // do the file creators
-                if (File == null && statusCode != PSPMain.ServerEnum.HTTP_Code.http_302 && statusCode != PSPMain.ServerEnum.HTTP_Code.http_500_InternalError && statusCode != PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
+                if (body == null && statusCode != PSPMain.ServerEnum.HTTP_Code.http_302 && statusCode != PSPMain.ServerEnum.HTTP_Code.http_500_InternalError && statusCode != PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
                 {
                     if (new GetMedia.Get().CreatesFile(file))
-                        File = new GetMedia.Get().CreateFile(ref info2);
+                        body = new GetMedia.Get().CreateFile(ref clientInfo);
                     else if (new MakeXML.Make().CreatesFile(file))
-                        File = new MakeXML.Make().CreateFile(ref info2);
+                        body = new MakeXML.Make().CreateFile(ref clientInfo);
                     else if (new WMAToMP3.WMAToMp3().CreatesFile(file))
-                        File = new WMAToMP3.WMAToMp3().CreateFile(ref info2);
+                        body = new WMAToMP3.WMAToMp3().CreateFile(ref clientInfo);
                     else if (new MediaServer.RSSIcons.Icons().CreatesFile(file))
-                        File = new MediaServer.RSSIcons.Icons().CreateFile(ref info2);
+                        body = new MediaServer.RSSIcons.Icons().CreateFile(ref clientInfo);
                     else if (new MediaServer.PlayLists.PlayRSSCreator().CreatesFile(file))
-                        File = new MediaServer.PlayLists.PlayRSSCreator().CreateFile(ref info2);
+                        body = new MediaServer.PlayLists.PlayRSSCreator().CreateFile(ref clientInfo);
                     else if (new MediaServer.PhotoViewer.PhotoViewer().CreatesFile(file))
-                        File = new MediaServer.PhotoViewer.PhotoViewer().CreateFile(ref info2);
+                        body = new MediaServer.PhotoViewer.PhotoViewer().CreateFile(ref clientInfo);
                     else if (new MediaServer.File_Viewer.fileViewer().CreatesFile(file))
-                        File = new MediaServer.File_Viewer.fileViewer().CreateFile(ref info2);
+                        body = new MediaServer.File_Viewer.fileViewer().CreateFile(ref clientInfo);
                     else if (new MediaServer.InternalFileCreators.MusicDown.MusicDown().CreatesFile(file))
-                        File = new MediaServer.InternalFileCreators.MusicDown.MusicDown().CreateFile(ref info2);
+                        body = new MediaServer.InternalFileCreators.MusicDown.MusicDown().CreateFile(ref clientInfo);
                     else if (new MediaServer.InternalFileCreators.Flash.GetFlash().CreatesFile(file))
-                        File = new MediaServer.InternalFileCreators.Flash.GetFlash().CreateFile(ref info2);
+                        body = new MediaServer.InternalFileCreators.Flash.GetFlash().CreateFile(ref clientInfo);
 
 
-                    statusCode = info2.StatusCode;
-                    redirectLocation = info2.RedirectLocation;
-                    ContentType = info2.ContentType;
-                    clientType = info2.ClientKind;
+                    statusCode = clientInfo.StatusCode;
+                    redirectLocation = clientInfo.RedirectLocation;
+                    ContentType = clientInfo.ContentType;
+                    clientType = clientInfo.ClientKind;
                 }
                 // READ THE FILE!!
                 string pass2 = null;
                 string user2 = null;
-                if (File == null && statusCode != PSPMain.ServerEnum.HTTP_Code.http_302 && statusCode != PSPMain.ServerEnum.HTTP_Code.http_500_InternalError && statusCode != PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
+                if (body == null && statusCode != PSPMain.ServerEnum.HTTP_Code.http_302 && statusCode != PSPMain.ServerEnum.HTTP_Code.http_500_InternalError && statusCode != PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
                 {
                     if (file.EndsWith("/"))
                         file = "Host" + file + "index.html";
@@ -397,23 +396,23 @@ namespace MediaServer.Server
                             {
                             }
                         }
-                        File = new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                        body = new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                     }
                     else
                     {
-                        File = new System.IO.FileStream("Host/404.html", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
+                        body = new System.IO.FileStream("Host/404.html", System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                         statusCode = PSPMain.ServerEnum.HTTP_Code.http_404_FileNotFound;
                         ContentType = "none_blank";
                     }
                 }
 
-                if (File == null)
+                if (body == null)
                 {
-                    File = new MemoryStream();
+                    body = new MemoryStream();
                 }
                 if (statusCode != PSPMain.ServerEnum.HTTP_Code.http_302 && statusCode != PSPMain.ServerEnum.HTTP_Code.http_500_InternalError && statusCode != PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
-                    if (endseek >= File.Length)
-                        endseek = File.Length - 1;
+                    if (endseek >= body.Length)
+                        endseek = body.Length - 1;
                 MemoryStream Header = new MemoryStream();
                 StreamWriter HeaderWriter = new StreamWriter(Header);
                 if (user2 != null)
@@ -428,35 +427,35 @@ namespace MediaServer.Server
                     }
                 }
                 #region Writing header file for the client
-                String i2 = "";
+                String statusText = "";
                 if (statusCode == PSPMain.ServerEnum.HTTP_Code.http_200_OK)
-                    i2 = " OK";
+                    statusText = " OK";
                 else if (statusCode == PSPMain.ServerEnum.HTTP_Code.http_206_PartialContent)
-                    i2 = " Partial Content";
+                    statusText = " Partial Content";
                 else if (statusCode == PSPMain.ServerEnum.HTTP_Code.http_404_FileNotFound)
-                    i2 = " Not Found";
+                    statusText = " Not Found";
                 else if (statusCode == PSPMain.ServerEnum.HTTP_Code.http_500_InternalError)
                 {
-                    i2 = " Internal Server Error";
+                    statusText = " Internal Server Error";
                     keep_alive = false;
                 }
                 else if (statusCode == PSPMain.ServerEnum.HTTP_Code.http_302)
-                    i2 = " Found";
+                    statusText = " Found";
                 else if (statusCode == PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
                 {
-                    i2 = " Unauthorized";
+                    statusText = " Unauthorized";
                 }
 
-                HeaderWriter.WriteLine("HTTP/1.1 " + ((int)statusCode) + i2);
+                HeaderWriter.WriteLine("HTTP/1.1 " + ((int)statusCode) + statusText);
                 HeaderWriter.WriteLine("Date: " + getHTTPDate());
                 HeaderWriter.WriteLine("Server: PSP_Media_Server");
                 if (statusCode == PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
                 {
                     HeaderWriter.WriteLine("WWW-Authenticate: Basic realm=\"PSP_Media\"");
-                    if (File != null)
-                        File.Close();
-                    File = new MemoryStream();
-                    StreamWriter fw = new StreamWriter(File);
+                    if (body != null)
+                        body.Close();
+                    body = new MemoryStream();
+                    StreamWriter fw = new StreamWriter(body);
                     fw.WriteLine("Unauthorized");
                     fw.Flush();
                     startseek = -1;
@@ -470,12 +469,12 @@ namespace MediaServer.Server
                     if (statusCode == PSPMain.ServerEnum.HTTP_Code.http_206_PartialContent)
                     {
                         if (endseek == -2)
-                            endseek = File.Length - 1;
+                            endseek = body.Length - 1;
                         HeaderWriter.WriteLine("Content-Length: " + (endseek - startseek + 1));
-                        HeaderWriter.WriteLine("Content-Range: bytes " + startseek + "-" + endseek + "/" + File.Length);
+                        HeaderWriter.WriteLine("Content-Range: bytes " + startseek + "-" + endseek + "/" + body.Length);
                     }
                     else
-                        HeaderWriter.WriteLine("Content-Length: " + File.Length);
+                        HeaderWriter.WriteLine("Content-Length: " + body.Length);
                     if (ContentType == "" && ContentType != "none_blank")
                     {
 
@@ -511,39 +510,39 @@ namespace MediaServer.Server
                 #region write Body
                 if (requestCode == PSPMain.ServerEnum.HTTP_Request.http_GET)
                 {
-                    BinaryReader input = new BinaryReader(File);
+                    BinaryReader input = new BinaryReader(body);
                     long length = 0;
                     if (endseek >= 0)
                         length = endseek - startseek;
                     else
-                        length = File.Length - 1;
+                        length = body.Length - 1;
                     if (startseek > 0)
-                        File.Seek(startseek, SeekOrigin.Begin);
+                        body.Seek(startseek, SeekOrigin.Begin);
                     else
-                        File.Seek(0, SeekOrigin.Begin);
+                        body.Seek(0, SeekOrigin.Begin);
                     long innerLength = 0;
                     int bufferSize = 512;
                     length += 1;
                     byte[] temp = null;
                     while (true)
                     {
-                        int reedLenth;
+                        int readLength;
                         if ((bufferSize + innerLength) <= length)
                         {
-                            reedLenth = bufferSize;
+                            readLength = bufferSize;
                         }
                         else
                         {
-                            reedLenth = (int)-(innerLength - length);
-                            if (reedLenth <= 0)
+                            readLength = (int)-(innerLength - length);
+                            if (readLength <= 0)
                                 break;
                         }
-                        innerLength += reedLenth;
-                        temp = new byte[reedLenth];
-                        for (int i = 0; i < reedLenth; i++)
+                        innerLength += readLength;
+                        temp = new byte[readLength];
+                        for (int i = 0; i < readLength; i++)
                         {
 
-                            temp[i] = (byte)File.ReadByte();
+                            temp[i] = (byte)body.ReadByte();
 
                         }
                         outStream.Write(temp);
@@ -553,11 +552,11 @@ namespace MediaServer.Server
                     outStream.Flush();
 
                     HeaderWriter.Close();
-                    File.Close();
+                    body.Close();
 
                 }
                 else
-                    File.Close();
+                    body.Close();
                 #endregion
             }
             catch (IOException ioex)
@@ -566,7 +565,7 @@ namespace MediaServer.Server
                 try
                 {
                     soc.Close();
-                    File.Close();
+                    body.Close();
                 }
                 catch
                 {
@@ -578,7 +577,7 @@ namespace MediaServer.Server
                 try
                 {
                     soc.Close();
-                    File.Close();
+                    body.Close();
                 }
                 catch
                 {
@@ -590,7 +589,7 @@ namespace MediaServer.Server
                 try
                 {
                     soc.Close();
-                    File.Close();
+                    body.Close();
                 }
                 catch
                 {
@@ -671,7 +670,6 @@ namespace MediaServer.Server
                 date = DateTime.Now;
             date = date.ToUniversalTime();
             string month = "";
-            int hour;
             switch (date.Month)
             {
                 case 1:
@@ -714,11 +712,6 @@ namespace MediaServer.Server
                     month = "Jan";
                     break;
 
-            }
-            hour = date.Hour;
-            if (date.ToShortTimeString().EndsWith("PM"))
-            {
-                hour += 12;
             }
             return date.DayOfWeek.ToString().Substring(0, 3) + ", " + date.Day.ToString().PadLeft(2).Replace(" ", "0") + " " + month + " " + date.Year.ToString() + " " + date.Hour.ToString().PadLeft(2).Replace(" ", "0") + ":" + date.Minute.ToString().PadLeft(2).Replace(" ", "0") + ":" + date.Second.ToString().PadLeft(2).Replace(" ", "0") + " " + "GMT";
         }
