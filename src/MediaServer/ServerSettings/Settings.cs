@@ -352,16 +352,14 @@ namespace MediaServer
                     ImportItunes = bool.Parse(sr.ReadLine());
                     ImportWindowsMediaPlayer = bool.Parse(sr.ReadLine());
 
-                    string p = sr.ReadLine();
-
-                    int i2 = int.Parse(p);
+                    int savedPort = int.Parse(sr.ReadLine());
 
                     // The server is restarted only when the saved port differs from the current
                     // one and it is already up, so an unchanged port does not bounce the listener
                     // and a load before the first Start only stores the port.
-                    if (i2 != port)
+                    if (savedPort != port)
                     {
-                        SetServerPort(i2, Program.server.IsUp);
+                        SetServerPort(savedPort, Program.server.IsUp);
                     }
                     PSPManagerEnabled = bool.Parse(sr.ReadLine());
                     
@@ -414,66 +412,66 @@ namespace MediaServer
                 {
                     fs = new FileStream(filepath, FileMode.Create);
 
-                    StreamWriter sr = new StreamWriter(fs);
+                    StreamWriter sw = new StreamWriter(fs);
 
-                    sr.WriteLine("PSP_SETTINGS");
+                    sw.WriteLine("PSP_SETTINGS");
 
                     if (blockIP)
                     {
-                        sr.WriteLine("BanIPs");
+                        sw.WriteLine("BanIPs");
                     }
                     else
                     {
-                        sr.WriteLine("AllowIPs");
+                        sw.WriteLine("AllowIPs");
                     }
                     // The count has to come before the addresses so that LoadFromFile knows how
                     // many lines to read.
-                    sr.WriteLine(banIPs.Length);
+                    sw.WriteLine(banIPs.Length);
 
                     foreach (string s in BannedIps)
                     {
-                        sr.WriteLine(s);
+                        sw.WriteLine(s);
                     }
                     // Booleans are written as "True"/"False", which bool.Parse accepts on load.
-                    sr.WriteLine(BlockRomoteConnections);
+                    sw.WriteLine(BlockRomoteConnections);
 
-                    sr.WriteLine(FileVeiwerPassword);
-                    sr.WriteLine(FileViewerEnabled);
+                    sw.WriteLine(FileVeiwerPassword);
+                    sw.WriteLine(FileViewerEnabled);
 
-                    sr.WriteLine(ImportItunes);
-                    sr.WriteLine(ImportWindowsMediaPlayer);
+                    sw.WriteLine(ImportItunes);
+                    sw.WriteLine(ImportWindowsMediaPlayer);
 
-                    sr.WriteLine(Port);
-                    sr.WriteLine(PSPManagerEnabled);
+                    sw.WriteLine(Port);
+                    sw.WriteLine(PSPManagerEnabled);
 
                     // The raw fields are written instead of the properties so the "{(DEFAULT)}"
                     // marker is kept and is not replaced by an install-specific path.
-                    sr.WriteLine(rss_all_image);
-                    sr.WriteLine(rss_music_image);
-                    sr.WriteLine(rss_photo_image);
-                    sr.WriteLine(rss_video_image);
+                    sw.WriteLine(rss_all_image);
+                    sw.WriteLine(rss_music_image);
+                    sw.WriteLine(rss_photo_image);
+                    sw.WriteLine(rss_video_image);
 
 
-                    sr.WriteLine(RSS_TITLE_ALL);
-                    sr.WriteLine(RSS_TITLE_MUSIC);
-                    sr.WriteLine(RSS_TITLE_PHOTO);
-                    sr.WriteLine(RSS_TITLE_VIDEO);
+                    sw.WriteLine(RSS_TITLE_ALL);
+                    sw.WriteLine(RSS_TITLE_MUSIC);
+                    sw.WriteLine(RSS_TITLE_PHOTO);
+                    sw.WriteLine(RSS_TITLE_VIDEO);
 
-                    sr.WriteLine(startOnStartUp);
+                    sw.WriteLine(startOnStartUp);
 
-                    sr.WriteLine(WMAClearCache);
-                    sr.WriteLine(WMAMaxCache);
+                    sw.WriteLine(WMAClearCache);
+                    sw.WriteLine(WMAMaxCache);
 
-                    sr.WriteLine(username);
-                    sr.WriteLine(password);
+                    sw.WriteLine(username);
+                    sw.WriteLine(password);
 
-                    sr.WriteLine(useHTTPauthenticationForRSS);
+                    sw.WriteLine(useHTTPauthenticationForRSS);
 
-                    sr.WriteLine((int)mode);
+                    sw.WriteLine((int)mode);
                     // Close also closes the underlying FileStream; after an exception the catch
                     // closes the FileStream instead.
-                    sr.Flush();
-                    sr.Close();
+                    sw.Flush();
+                    sw.Close();
                 }
                 catch
                 {
