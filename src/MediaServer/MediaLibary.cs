@@ -94,7 +94,7 @@ namespace MediaServer
                     
                     if (MediaLibary.bulk)
                     {
-                        a.array.Add(item);
+                        bulkWorker.queue.Add(item);
                     }
                     else
                         mediaTable.Rows.Add(createTableSafeObjectArray(item));
@@ -111,7 +111,7 @@ namespace MediaServer
                 MediaLibary.removedList.Remove(o);
         }
 
-        private static addFileToTable a = null;
+        private static addFileToTable bulkWorker = null;
         private static bool bulk = false;
         /// <summary>
         /// Calling this again while already in bulk mode keeps the existing worker and its queue.
@@ -120,7 +120,7 @@ namespace MediaServer
         {
             if (!MediaLibary.bulk)
             {
-                a = new addFileToTable();
+                bulkWorker = new addFileToTable();
                 bulk = true;
             }
         }
@@ -131,14 +131,14 @@ namespace MediaServer
         public static void StopBulkAdd()
         {
             bulk = false;
-            a.array.Add(null);
+            bulkWorker.queue.Add(null);
         }
         /// <summary>
         /// Stays true after StopBulkAdd until the worker has drained its queue and exited.
         /// </summary>
         public  static bool InBulkMode
         {
-            get { return a != null && a.isGoing(); }
+            get { return bulkWorker != null && bulkWorker.isGoing(); }
         }
 
 
@@ -161,10 +161,10 @@ namespace MediaServer
         /// </summary>
         private static void addToRemoveList(string filepath)
         {
-            ArrayList a = new ArrayList();
+            ArrayList copies = new ArrayList();
             foreach (object o in MediaLibary.addedList)
-                if ((string)o == filepath) a.Add(o);
-            foreach (object o in a)
+                if ((string)o == filepath) copies.Add(o);
+            foreach (object o in copies)
                 MediaLibary.addedList.Remove(o);
             MediaLibary.removedList.Add(filepath);
         }
@@ -216,7 +216,7 @@ namespace MediaServer
         private class addFileToTable
         {
             private Thread t;
-            public readonly ArrayList array = ArrayList.Synchronized(new ArrayList());
+            public readonly ArrayList queue = ArrayList.Synchronized(new ArrayList());
 
             public addFileToTable()
             {
@@ -233,17 +233,17 @@ namespace MediaServer
             private void add()
             {
                 int x = 0;
-                while (array != null)
+                while (queue != null)
                 {
-                    for (int i = x; i < array.Count; i++)
+                    for (int i = x; i < queue.Count; i++)
                     {
                         x = i;
-                        if (array[i] == null) return;
+                        if (queue[i] == null) return;
                         // Locks on the table so duplicate checks and row adds from this thread are
                         // serialized with other code that locks it.
                         lock (MediaLibary.mediaTable)
                         {
-                            MediaItem item = (MediaItem)array[i];
+                            MediaItem item = (MediaItem)queue[i];
                             if (mediaTable.Select("FilePath = '" + item.FilePath.Replace("'", "''") + "'").Length > 0)
                                 continue;
 
