@@ -189,29 +189,28 @@ namespace MediaServer.PlayLists
             }//End if playList_mpl
             else if (type == PlayListsType.playList_m3u)
             {
-                StreamReader sr = s;
-                if (sr.ReadLine() != "#EXTM3U") { s.Close(); throw new Exception("Not a valid file for its type"); }//Bad
+                if (s.ReadLine() != "#EXTM3U") { s.Close(); throw new Exception("Not a valid file for its type"); }//Bad
                 //Count length
                 int length = 0;
-                while (sr.EndOfStream == false)
+                while (s.EndOfStream == false)
                 {
-                    string readLine = sr.ReadLine();
+                    string readLine = s.ReadLine();
                     if (readLine.StartsWith("#EXTINF")) { length++; }            
                 }
                 p.items = new PlayListItem[length];
                 s.BaseStream.Seek(0, SeekOrigin.Begin);
                 length = 0;
-                sr.ReadLine();//Eat Header
-                while (sr.EndOfStream == false)
+                s.ReadLine();//Eat Header
+                while (s.EndOfStream == false)
                 {
-                    string readLine = sr.ReadLine();
+                    string readLine = s.ReadLine();
                     if (readLine.StartsWith("#EXTINF"))
                     {
                         p.items[length] = new PlayListItem();
                         // The title follows the comma after the duration ("#EXTINF:215,Title").
                         int comma = readLine.IndexOf(',', Math.Min(readLine.Length, "#EXTINF:".Length));
                         p.items[length].SongTitle = comma < 0 ? "" : readLine.Substring(comma + 1);
-                        p.items[length].FilePath = getFile(sr.ReadLine(), Directory.GetParent(filePath).FullName);
+                        p.items[length].FilePath = getFile(s.ReadLine(), Directory.GetParent(filePath).FullName);
                         // An entry whose file is not found is dropped.
                         if (p.items[length].FilePath == null) p.items[length] = null; else length++;
                     }
@@ -227,36 +226,35 @@ namespace MediaServer.PlayLists
             }//End if playList_m3u
             else if (type == PlayListsType.playList_wpl)
             {
-                StreamReader sr = s;
-                int length1 = 0;
-                while (sr.EndOfStream == false)
+                int pathCount = 0;
+                while (s.EndOfStream == false)
                 {
-                    string readLine = sr.ReadLine();
+                    string readLine = s.ReadLine();
                     if (readLine.Contains("<media src="))
                     {
-                        length1++;
+                        pathCount++;
                     }
                 }
-                string[] paths = new string[length1];
+                string[] paths = new string[pathCount];
                 s.BaseStream.Seek(0, SeekOrigin.Begin);
-                length1 = 0;
-                sr.ReadLine();//Eat Header
-                while (sr.EndOfStream == false)
+                pathCount = 0;
+                s.ReadLine();//Eat Header
+                while (s.EndOfStream == false)
                 {
-                    string readLine = sr.ReadLine();
+                    string readLine = s.ReadLine();
                     if (readLine.IndexOf("<media src=") > -1)
                     {
-                        int num1 = readLine.IndexOf("<media src=") + ("<media src=".Length + 1);
-                        paths[length1] = readLine;
-                        paths[length1] = paths[length1].Substring(num1);
-                        paths[length1] = paths[length1].Substring(0, paths[length1].IndexOf("\""));
-                        length1++;
+                        int start = readLine.IndexOf("<media src=") + ("<media src=".Length + 1);
+                        paths[pathCount] = readLine;
+                        paths[pathCount] = paths[pathCount].Substring(start);
+                        paths[pathCount] = paths[pathCount].Substring(0, paths[pathCount].IndexOf("\""));
+                        pathCount++;
                     }
                     else if (readLine.IndexOf("<title>") > -1)
                     {//name:: lets look for the name here...
-                        int num2 = readLine.IndexOf("<title>") + "<title>".Length;
+                        int start = readLine.IndexOf("<title>") + "<title>".Length;
                         p.title = readLine;
-                        p.title = p.title.Substring(num2);
+                        p.title = p.title.Substring(start);
                         p.title = p.title.Substring(0, p.title.IndexOf("</title>"));
                     }
                 }
@@ -270,18 +268,18 @@ namespace MediaServer.PlayLists
                 }
             }
             //Remove unknown
-            int count1 = 0;
+            int kept = 0;
             for (int i = 0; i < p.Items.Length; i++)
             {
-                if (p.Items[i] != null) { count1++; }
+                if (p.Items[i] != null) { kept++; }
             }
-            PlayListItem[] newRun1 = new PlayListItem[count1];
-            count1 = 0;
+            PlayListItem[] keptItems = new PlayListItem[kept];
+            kept = 0;
             for (int i = 0; i < p.Items.Length; i++)
             {
-                if (p.Items[i] != null) { newRun1[count1++] = p.Items[i]; }
+                if (p.Items[i] != null) { keptItems[kept++] = p.Items[i]; }
             }
-            p.Items = newRun1;
+            p.Items = keptItems;
             s.Close();
             //Get Title from file
             if (p.Title == "")
