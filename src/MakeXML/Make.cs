@@ -81,31 +81,29 @@ namespace MakeXML
 
         private Stream createHTML(RequestType t)
         {
-            string pass1 = "";
+            string pass = "";
             if (GlobalObjects.settings.UserName != "" || GlobalObjects.settings.Password != "")
             {
                 if (GlobalObjects.settings.UseHTTPauthenticationForRSS == false)
                 {
-                    pass1 = "?pass=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(GlobalObjects.settings.UserName + ":" + GlobalObjects.settings.Password));
+                    pass = "?pass=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(GlobalObjects.settings.UserName + ":" + GlobalObjects.settings.Password));
                 }
             }
 
-            MediaType tt = MediaType.Audio;
+            MediaType mediaType = MediaType.Audio;
             bool all = false;
             switch (t)
             {
                 case RequestType.all: all = true; break;
-                case RequestType.music: tt = MediaType.Audio; break;
-                case RequestType.photo: tt = MediaType.Photo; break;
-                case RequestType.video: tt = MediaType.Video; break;
+                case RequestType.music: mediaType = MediaType.Audio; break;
+                case RequestType.photo: mediaType = MediaType.Photo; break;
+                case RequestType.video: mediaType = MediaType.Video; break;
             }
             int count = 0;
-            MediaItem media = null;
             foreach (System.Data.DataRow row in info.MediaTable.Rows)
             {
                 MediaItem item = MediaItem.getMediaItemFormDataRow(row);
-                media = item;
-                if (item.Type == tt || (all == true && media.Type != MediaType.PlayList))
+                if (item.Type == mediaType || (all == true && item.Type != MediaType.PlayList))
                 {
                     count++;
                 }
@@ -124,13 +122,13 @@ namespace MakeXML
                     psp = 0;
                 }
 
-                info.RedirectLocation = "/XML/" + psp + "/" + file.Replace("html", "xml") + pass1;
+                info.RedirectLocation = "/XML/" + psp + "/" + file.Replace("html", "xml") + pass;
                 return null;
             }
             //Make HTML Output to the world
             HTMLMenu menu = new HTMLMenu("PSP Media Server: RSS Channel Selection", "The rss channel was to big for the psp to handle. <BR>So it was broken down into smaller channels.", info.ClientKind);
             menu.addHeader("Channel", "Number of Items");
-            int number = (int)Math.Ceiling((double)count / 100.0d);
+            int number = (int)Math.Ceiling(count / 100.0d);
             int lastcount = count % 100;
             if (lastcount == 0) { lastcount = 100; }
             string title = "";
@@ -158,16 +156,16 @@ namespace MakeXML
                 {
                     endTitle = " (" + (i + 1) + ")";
                 }
-                string counta = "";
+                string itemCount = "";
                 if (i == number - 1)
                 {
-                    counta = lastcount.ToString();
+                    itemCount = lastcount.ToString();
                 }
                 else
                 {
-                    counta = "100";
+                    itemCount = "100";
                 }
-                menu.addRow("<A HREF=\"http://" + info.IP + "/XML/" + (i + 1) + "/" + file.Replace("html", "xml") + pass1 + "\">" + title + "" + endTitle + "</a>", counta);
+                menu.addRow("<A HREF=\"http://" + info.IP + "/XML/" + (i + 1) + "/" + file.Replace("html", "xml") + pass + "\">" + title + "" + endTitle + "</a>", itemCount);
             }//End for
             menu.finish();
             return menu.stream;
@@ -175,16 +173,16 @@ namespace MakeXML
 
         private Stream createXML(RequestType t)
         {
-            string pass1 = "";
+            string pass = "";
             if (GlobalObjects.settings.UserName != "" || GlobalObjects.settings.Password != "")
             {
                 if (GlobalObjects.settings.UseHTTPauthenticationForRSS == false)
                 {
-                    pass1 = "?pass=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(GlobalObjects.settings.UserName + ":" + GlobalObjects.settings.Password));
+                    pass = "?pass=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(GlobalObjects.settings.UserName + ":" + GlobalObjects.settings.Password));
                 }
             }
-            MemoryStream s1 = new MemoryStream();
-            StreamWriter s = new StreamWriter(s1);
+            MemoryStream xml = new MemoryStream();
+            StreamWriter s = new StreamWriter(xml);
             s.WriteLine("<rss version=\"2.0\">");
             s.WriteLine("\t<channel>");
             string nav = "";
@@ -192,7 +190,7 @@ namespace MakeXML
             {
                 nav = " (" + xmlnum + ")";
             }
-            System.Data.DataRow[] ud = null;
+            System.Data.DataRow[] rows = null;
             string img = "";
             string order = "Title ASC";
             if (GlobalObjects.settings.RSSMode == ServerSettings.Settings.RSSSortMode.title)
@@ -212,35 +210,35 @@ namespace MakeXML
             {
                 case RequestType.music:
                     s.WriteLine("\t\t<title>" + GlobalObjects.settings.RSS_TITLE_MUSIC + "" + nav + "</title>");
-                    ud = info.MediaTable.Select("Type = 'Music'", order);
+                    rows = info.MediaTable.Select("Type = 'Music'", order);
                     img = "http://" + info.IP + MediaServer.RSSIcons.Icons.MusicIcon;
                     break;
                 case RequestType.photo:
                     s.WriteLine("\t\t<title>" + GlobalObjects.settings.RSS_TITLE_PHOTO + "" + nav + "</title>");
-                    ud = info.MediaTable.Select("Type = 'Photo'", order);
+                    rows = info.MediaTable.Select("Type = 'Photo'", order);
                     img = "http://" + info.IP + MediaServer.RSSIcons.Icons.PhotoIcon;
                     break;
                 case RequestType.video:
                     s.WriteLine("\t\t<title>" + GlobalObjects.settings.RSS_TITLE_VIDEO + "" + nav + "</title>");
-                    ud = info.MediaTable.Select("Type = 'Video'", order);
+                    rows = info.MediaTable.Select("Type = 'Video'", order);
                     img = "http://" + info.IP + MediaServer.RSSIcons.Icons.VideoIcon;
                     break;
                 case RequestType.all:
                     s.WriteLine("\t\t<title>" + GlobalObjects.settings.RSS_TITLE_ALL + "" + nav + "</title>");
-                    ud = info.MediaTable.Select("Type <> 'Play List' AND Type <> 'Flash'", order);
+                    rows = info.MediaTable.Select("Type <> 'Play List' AND Type <> 'Flash'", order);
                     img = "http://" + info.IP + MediaServer.RSSIcons.Icons.AllIcon;
                     break;
             }
             //Order
             if (GlobalObjects.settings.RSSMode == ServerSettings.Settings.RSSSortMode.random)
             {
-                Random r = new Random((int)(DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day));
-                for (int i = 0; i < ud.Length; i++)
+                Random r = new Random(DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day);
+                for (int i = 0; i < rows.Length; i++)
                 {
-                    int ditto = r.Next(ud.Length - 1);
-                    var tr = ud[i];
-                    ud[i] = ud[ditto];
-                    ud[ditto] = tr;
+                    int ditto = r.Next(rows.Length - 1);
+                    var tr = rows[i];
+                    rows[i] = rows[ditto];
+                    rows[ditto] = tr;
                 }//End for.
             }
             //Continue
@@ -251,7 +249,7 @@ namespace MakeXML
             s.WriteLine("\t\t</image>");
 
             int start = 0;
-            int end = ud.Length;
+            int end = rows.Length;
             if (xmlnum > 0)
             {
                 start = (xmlnum - 1) * 100;
@@ -276,29 +274,29 @@ namespace MakeXML
 
             for (int i = start; i < end; i++)
             {
-                MediaItem mp = MediaItem.getMediaItemFormDataRow(ud[i]);
+                MediaItem mp = MediaItem.getMediaItemFormDataRow(rows[i]);
                 s.WriteLine("\t\t<item>");
                 s.WriteLine("\t\t\t<title>" + makeRSSSafe(mp.Title) + "</title>");
 
-                s.WriteLine("\t\t\t<link>http://" + info.IP + "" + mp.getURL(macs) + "" + pass1 + "</link>");
+                s.WriteLine("\t\t\t<link>http://" + info.IP + "" + mp.getURL(macs) + "" + pass + "</link>");
                 s.WriteLine("\t\t\t<description>" + makeRSSSafe(mp.Author + "/" + mp.Album, true) + "</description>");
                 s.WriteLine("\t\t\t<author>" + makeRSSSafe(mp.Author) + "</author>");
                 s.WriteLine("\t\t\t<pubDate>" + makepubdate(DateTime.Now.Subtract(new TimeSpan(0, i, 0))) + "</pubDate>");
 
                 //Get Content Type & File Extention
-                string typea = "Unkown";
+                string mediaKind = "Unkown";
                 string ext = "";
                 if (mp.Type == MediaType.Audio)
                 {
-                    typea = "audio";
+                    mediaKind = "audio";
                 }
                 else if (mp.Type == MediaType.Photo)
                 {
-                    typea = "image";
+                    mediaKind = "image";
                 }
                 else if (mp.Type == MediaType.Video)
                 {
-                    typea = "video";
+                    mediaKind = "video";
                 }
                 //get encolsure type end
                 if (mp.FileName.ToLower().EndsWith("wma") && macs != false)
@@ -310,13 +308,13 @@ namespace MakeXML
                     ext = mp.FileName.ToLower().Substring(mp.FileName.Length - 3);
                 }
 
-                string content = typea + "/" + ext;
+                string content = mediaKind + "/" + ext;
                 MediaServer.ServerSettings.ContentType cti = MediaServer.ServerSettings.ContentType.GetType(ext);
                 if (cti != null)
                 {
                     content = cti.content_type;
                 }
-                s.WriteLine("\t\t\t<enclosure url=\"http://" + info.IP + "" + mp.getURL(macs) + "" + pass1 + "\" type=\"" + content + "\"/>");
+                s.WriteLine("\t\t\t<enclosure url=\"http://" + info.IP + "" + mp.getURL(macs) + "" + pass + "\" type=\"" + content + "\"/>");
 
                 s.WriteLine("\t\t</item>");
             }//End for
@@ -329,7 +327,7 @@ namespace MakeXML
                 info.ContentType = "application/xml";//Can not find type
             }
 
-            return s1;
+            return xml;
         }//End CreateXML
 
         internal static string makepubdate(DateTime date)
