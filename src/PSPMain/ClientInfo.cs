@@ -48,32 +48,32 @@ namespace PSPMain
 
 		public string RedirectLocation{get{return newLocation;} set{newLocation = value;}}
 
-		public string getFileArg(string find)
+		public string getFileArg(string name)
 		{
-			return getFileArg(this.FileArguments,find);
+			return getFileArg(this.FileArguments,name);
 		}
 
 		/// <summary>
-		/// Returns the value after var's '=' up to the next '&amp;', skipping leading spaces and
-		/// '&amp;'. Example: find "a=1&amp;b= 2", var "b" gives "2". If var or '=' is absent the
+		/// Returns the value after name's '=' up to the next '&amp;', skipping leading spaces and
+		/// '&amp;'. Example: arguments "a=1&amp;b= 2", name "b" gives "2". If name or '=' is absent the
 		/// result starts as "\n\0" before unescaping.
 		/// </summary>
-		public static string getFileArg(string find, string var)
+		public static string getFileArg(string arguments, string name)
 		{
 			// "%41" is treated as an escaped '&' and restored before splitting.
-			find = find.Replace("%41","&");
+			arguments = arguments.Replace("%41","&");
             int i;
 			string ret = "\n\0";
-			char[] chars = find.ToCharArray();
-			// var matches a whole name, at the start or after a '&', followed by '='.
-			if( (i = ("&" + find).IndexOf("&" + var + "=")) != -1)
+			char[] chars = arguments.ToCharArray();
+			// name matches a whole argument name, at the start or after a '&', followed by '='.
+			if( (i = ("&" + arguments).IndexOf("&" + name + "=")) != -1)
 			{
-				if((i = find.IndexOf("=",i)) != -1)
+				if((i = arguments.IndexOf("=",i)) != -1)
 				{
 					i++; // move past the '='
 					bool hasVal = false;
 					ret = "";
-					for(int x = i; x<find.Length;x++)
+					for(int x = i; x<arguments.Length;x++)
 					{
 						if(hasVal)
 						{

@@ -93,9 +93,9 @@ namespace MediaServer.PSP
                 catch{}
             }
             CHLIST_Item[] items = new CHLIST_Item[tempitems.Count];
-            int i2 = 0;
+            int index = 0;
             foreach (Object o in tempitems)
-                items[i2++] = (CHLIST_Item)o;
+                items[index++] = (CHLIST_Item)o;
             this.items = items;
             try
             {

@@ -35,7 +35,7 @@ namespace MediaServer.PSP
 			public string oldfile;
 			public string newfile;
 			public TreeNode node;
-			public type t;
+			public type kind;
 		}
 
 		private ArrayList toDo = new ArrayList();
@@ -52,7 +52,7 @@ namespace MediaServer.PSP
 			t.node = node;
 			t.oldfile = source;
 			t.newfile = dest;
-			t.t = type.file;
+			t.kind = type.file;
 			lock(toDo)
 			{
 				toDo.Add(t);
@@ -65,7 +65,7 @@ namespace MediaServer.PSP
 			task t = new task();
 			t.node = n;
 			t.newfile = path;
-			t.t = type.folder;
+			t.kind = type.folder;
 			lock(toDo)
 			{
 				toDo.Add(t);
@@ -116,7 +116,7 @@ namespace MediaServer.PSP
 				{
 					if(this.callBack != null)
 						this.callBack(i+1,toDo.Count);
-					if(t.t == type.file)
+					if(t.kind == type.file)
 					{
 						// File.Copy without overwrite throws if the destination exists, which is
 						// reported as a failed task.

@@ -6,14 +6,14 @@ namespace MediaServer.PSP
 	public class PSPDevice
 	{
 		
-		string d = "";
+		string drive = "";
 		/// <summary>
 		/// drive is the logical drive root of the console volume, as read from the volume list.
 		/// </summary>
 		public PSPDevice(string drive)
 		{
-			d = drive;
+			this.drive = drive;
 		}
-		public string Drive{get{return d;}}
+		public string Drive{get{return drive;}}
 	}
 } 

@@ -37,9 +37,9 @@ namespace MediaServer.PlayLists
                 PSPMain.HTMLMenu ret = new HTMLMenu("PSP Media Server: PlayList Selection", "Select the playlists you want.", info.ClientKind);
                 ret.addHeader("Playlists", "Number of Items");
                 System.Data.DataRow[] playLists = MediaLibary.MediaTable.Select("Type = 'Play List'");
-                foreach (System.Data.DataRow MI in playLists)
+                foreach (System.Data.DataRow row in playLists)
                 {
-                    Media.MediaItem item = Media.MediaItem.getMediaItemFormDataRow(MI);
+                    Media.MediaItem item = Media.MediaItem.getMediaItemFormDataRow(row);
                     PlayList play = PlayList.FromFile(item.FilePath);
                     ret.addRow("<a href = \"http://" + info.IP + getURL(item) + add + "\">" + play.Title + "</a>", play.Items.Length.ToString());
                 }
@@ -195,19 +195,19 @@ namespace MediaServer.PlayLists
                 if (t_title == "\n\0")
                     t_title = "Unkown PlayList";
 
-                System.Data.DataRow[] itemsR = MediaLibary.MediaTable.Select(selectSTR);
-                RSSFile r_ret = new RSSFile(t_title, "http://" + info.IP+"/", "Auto PlayList.");
-                foreach (System.Data.DataRow dr in itemsR)
+                System.Data.DataRow[] rows = MediaLibary.MediaTable.Select(selectSTR);
+                RSSFile rss = new RSSFile(t_title, "http://" + info.IP+"/", "Auto PlayList.");
+                foreach (System.Data.DataRow dr in rows)
                 {
                     Media.MediaItem item = Media.MediaItem.getMediaItemFormDataRow(dr);
                     string type = item.FileName.Substring(item.FileName.Length - 3);
                     if(type.ToLower() == "wma")
                         type = "mp3";
-                    r_ret.addItem(item.Title, "http://" + info.IP + item.getURL(true) + add.Replace('&', '?'), item.Author, item.Created, item.FilePath, "audio/" + type);
+                    rss.addItem(item.Title, "http://" + info.IP + item.getURL(true) + add.Replace('&', '?'), item.Author, item.Created, item.FilePath, "audio/" + type);
                 }
-                r_ret.finish();
+                rss.finish();
                 info.ContentType = "application/xml";
-                return r_ret.stream;
+                return rss.stream;
             }
             return null;
         }

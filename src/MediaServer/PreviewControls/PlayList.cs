@@ -7,12 +7,12 @@ namespace MediaServer.PreviewControls
     {
 
         MediaServer.PlayLists.PlayList list;
-        gui u;
+        gui mainWindow;
         string file = "";
         public PlayList(string playListFile, gui ui):base()
         {
             this.file = playListFile;
-            this.u = ui;
+            this.mainWindow = ui;
             try
             {
                 list = PlayLists.PlayList.FromFile(playListFile);
@@ -46,7 +46,7 @@ namespace MediaServer.PreviewControls
 
         private void dialogButton1_Click(object sender, EventArgs e)
         {
-            u.showNewPlayList(list, file);
+            mainWindow.showNewPlayList(list, file);
         }
     }
 }

@@ -169,9 +169,9 @@ namespace MediaServer.Server
 
 
                 }
-                catch (SocketException sex)
+                catch (SocketException ex)
                 {
-                    callStatusChangedEvent(sex.Message, false);
+                    callStatusChangedEvent(ex.Message, false);
                 }
             }
 
