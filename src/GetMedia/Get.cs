@@ -45,19 +45,19 @@ namespace GetMedia
                             newWidth = Math.Min(newWidth, Math.Max(image.Width, image.Height));
                             if (image.Width >= image.Height)
                             {
-                                float prop = (float)image.Height / (float)image.Width;
+                                float prop = (float)image.Height / image.Width;
                                 float scWidth = newWidth * prop;
                                 newHeight = (int)scWidth;
-                                prop = (float)image.Width / (float)image.Height;
+                                prop = (float)image.Width / image.Height;
                                 scWidth = prop * scWidth;
                                 newWidth = (int)scWidth;
                             }
                             else
                             {
-                                float prop = (float)image.Width / (float)image.Height;
+                                float prop = (float)image.Width / image.Height;
                                 float scHeight = newWidth * prop;
                                 newWidth = (int)scHeight;
-                                prop = (float)image.Height / (float)image.Width;
+                                prop = (float)image.Height / image.Width;
                                 scHeight = prop * scHeight;
                                 newHeight = (int)scHeight;
                             }

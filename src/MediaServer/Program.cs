@@ -66,9 +66,9 @@ namespace MediaServer
             Application.Run();
         }
 
-        private static void callBack(int a, int t)
+        private static void callBack(int done, int total)
         {
-            start.Value = (int)(((float)a / (float)t) * 100) / 2 + 25;
+            start.Value = (int)(((float)done / total) * 100) / 2 + 25;
         }
 
         public static void showGUI()

@@ -78,8 +78,8 @@ namespace PSPMain.Media {
             if (url.StartsWith("/MEDIA/")){
                 url = url.Substring(7);
                 url = makeURLSafeOrNot(url, false);
-                int coyNumber = -1;
-                if (url.IndexOf('/') < 0 || !int.TryParse(url.Substring(0, url.IndexOf('/')), out coyNumber))
+                int copyNumber = -1;
+                if (url.IndexOf('/') < 0 || !int.TryParse(url.Substring(0, url.IndexOf('/')), out copyNumber))
                     return null;
                 url = url.Substring(url.LastIndexOf('/') + 1);
                 
@@ -91,7 +91,7 @@ namespace PSPMain.Media {
                     for(int i = 0 ; i < drs.Length ; i++){
                         MediaItem m = getMediaItemFormDataRow(drs[i]);
                         if(m != null)
-                            if (m.CopyNumber == coyNumber) {
+                            if (m.CopyNumber == copyNumber) {
                                 mI = m;
                                 break;
                             }
@@ -174,7 +174,7 @@ namespace PSPMain.Media {
         }
 
         public Bitmap Icon(int width,int height) {
-            return new Bitmap(width,height); ;
+            return new Bitmap(width,height);
         }
 
         public static MediaItem getMediaItemFormDataRow(DataRow d) {

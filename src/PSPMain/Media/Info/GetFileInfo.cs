@@ -35,7 +35,7 @@ namespace PSPMain.Media.Info
 			FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
 			MD5 md5 = new MD5CryptoServiceProvider();
 			byte[] array = new byte[136];
-			for (int i = 0; i < (128); i++)
+			for (int i = 0; i < 128; i++)
 				array[i] = (byte)fs.ReadByte();
 			byte[] length = BitConverter.GetBytes(fs.Length);
 			array[135] = length[7];
