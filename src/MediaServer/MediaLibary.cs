@@ -1,6 +1,7 @@
 using System;
 using System.Data ;
 using System.IO ;
+using PSPMain;
 using PSPMain.Media;
 using System.Collections ;
 using System.Threading;
@@ -177,23 +178,23 @@ namespace MediaServer
             // date, path, a false flag, title, and the MediaItem itself.
             object[] obj = new object[9];
 
-            obj[0] = item.FileName;
-            obj[1] = item.Author;
-            obj[2] = item.Album;
+            obj[(int)DataRowOrder.TABLE_NAME] = item.FileName;
+            obj[(int)DataRowOrder.TABLE_ARTIST] = item.Author;
+            obj[(int)DataRowOrder.TABLE_ALBUM] = item.Album;
             switch (item.Type)
             {
-                case MediaType.Audio: obj[3] =  "Music"; break;
-                case MediaType.Photo: obj[3] =  "Photo";break;
-                case MediaType.Video: obj[3] =  "Video";break;
-                case MediaType.PlayList: obj[3] =  "Play List";break;
-                case MediaType.Flash: obj[3] = "Flash"; break;
-                default: obj[3] = "ERROR";break;
+                case MediaType.Audio: obj[(int)DataRowOrder.TABLE_TYPE] =  "Music"; break;
+                case MediaType.Photo: obj[(int)DataRowOrder.TABLE_TYPE] =  "Photo";break;
+                case MediaType.Video: obj[(int)DataRowOrder.TABLE_TYPE] =  "Video";break;
+                case MediaType.PlayList: obj[(int)DataRowOrder.TABLE_TYPE] =  "Play List";break;
+                case MediaType.Flash: obj[(int)DataRowOrder.TABLE_TYPE] = "Flash"; break;
+                default: obj[(int)DataRowOrder.TABLE_TYPE] = "ERROR";break;
             }
-            obj[4] = item.Created.ToShortDateString();
-            obj[5] = item.FilePath;
-            obj[6] = false;
-            obj[7] = item.Title;
-            obj[8] = item;
+            obj[(int)DataRowOrder.TABLE_DATE] = item.Created.ToShortDateString();
+            obj[(int)DataRowOrder.TABLE_FILEPATH] = item.FilePath;
+            obj[(int)DataRowOrder.TABLE_SEL] = false;
+            obj[(int)DataRowOrder.TABLE_TITLE] = item.Title;
+            obj[(int)DataRowOrder.TABLE_DATA] = item;
 
             return obj;
         }
