@@ -102,7 +102,6 @@ namespace MediaServer.Server
             NetworkStream netStream = new NetworkStream(soc);
             BinaryWriter outStream = new BinaryWriter(netStream);
             StreamReader inStream = new StreamReader(netStream);
-            StreamWriter os = new StreamWriter(netStream);
             string redirectLocation = "";
             string user = "";
             string pass = "";
@@ -356,8 +355,8 @@ namespace MediaServer.Server
                     clientType = clientInfo.ClientKind;
                 }
                 // READ THE FILE!!
-                string pass2 = null;
-                string user2 = null;
+                string folderPass = null;
+                string folderUser = null;
                 if (body == null && statusCode != PSPMain.ServerEnum.HTTP_Code.http_302 && statusCode != PSPMain.ServerEnum.HTTP_Code.http_500_InternalError && statusCode != PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized)
                 {
                     if (file.EndsWith("/"))
@@ -381,15 +380,15 @@ namespace MediaServer.Server
                     {
                         if (System.IO.File.Exists(new FileInfo(file).Directory + "\\password.txt"))
                         {
-                            user2 = "<NOACCESS>";
-                            pass2 = "<NOACCESS>";
+                            folderUser = "<NOACCESS>";
+                            folderPass = "<NOACCESS>";
                             try
                             {
                                 StreamReader temp = new System.IO.StreamReader(new FileStream(new FileInfo(file).Directory + "\\password.txt", FileMode.Open, FileAccess.Read, FileShare.Read));
                                 if (!temp.EndOfStream)
-                                    user2 = temp.ReadLine();
+                                    folderUser = temp.ReadLine();
                                 if (!temp.EndOfStream)
-                                    pass2 = temp.ReadLine();
+                                    folderPass = temp.ReadLine();
                                 temp.Close();
                             }
                             catch (Exception ex)
@@ -415,13 +414,13 @@ namespace MediaServer.Server
                         endseek = body.Length - 1;
                 MemoryStream Header = new MemoryStream();
                 StreamWriter HeaderWriter = new StreamWriter(Header);
-                if (user2 != null)
+                if (folderUser != null)
                 {
-                    if (user2 == "<NOACCESS>")
+                    if (folderUser == "<NOACCESS>")
                     {
                         statusCode = PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized;
                     }
-                    else if (user2 != user || pass2 != pass)
+                    else if (folderUser != user || folderPass != pass)
                     {
                         statusCode = PSPMain.ServerEnum.HTTP_Code.http_401_Unauthorized;
                     }
@@ -510,7 +509,6 @@ namespace MediaServer.Server
                 #region write Body
                 if (requestCode == PSPMain.ServerEnum.HTTP_Request.http_GET)
                 {
-                    BinaryReader input = new BinaryReader(body);
                     long length = 0;
                     if (endseek >= 0)
                         length = endseek - startseek;
