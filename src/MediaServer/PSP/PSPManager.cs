@@ -79,11 +79,11 @@ namespace MediaServer.PSP
         {
             if (rssFile != null)
             {
-                new AddOtherRSS(ref rssFile, new AddOtherRSS.CallBack(call)).ShowDialog();
+                new AddOtherRSS(ref rssFile, new AddOtherRSS.CallBack(refreshChannels)).ShowDialog();
   
             }
         }
-        private void call()
+        private void refreshChannels()
         {
             listBox1.Items.Clear();
             listBox1.Items.AddRange(rssFile.Items);
